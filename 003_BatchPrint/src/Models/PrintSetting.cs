@@ -1,0 +1,11 @@
+using System.Printing;
+
+namespace BatchPrint.Models;
+
+public class PrintSetting
+{
+    public PageMediaSize PaperSize;
+    public PageOrientation LayoutOrientation;
+    public PageLayoutMethod LayoutMethod;
+    public bool MiddleLine;
+}
