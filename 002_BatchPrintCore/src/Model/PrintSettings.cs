@@ -20,21 +20,21 @@ public sealed class PrintSettings
     /// <summary>列表整体打印几轮（区别于 <see cref="Copies"/>——那个是同一份文档自己多印几份）。</summary>
     public int ListRepeat { get; set; } = 1;
     public bool Reverse { get; set; }
-    public Collation Collation { get; set; } = Collation.ByFile;
+    public Collation Collation { get; set; } = Collation.ByDocument;
     /// <summary>整个列表合成一个打印作业。</summary>
     public bool SingleJob { get; set; }
     public string JobNameTemplate { get; set; } = "{FileName}";
 
     /// <summary>纸盘，"" = 打印机默认。</summary>
     public string PaperSource { get; set; } = "";
-    public PaperSizeKind PaperSize { get; set; } = PaperSizeKind.Auto;
+    public PaperSizeKind PaperSize { get; set; } = PaperSizeKind.AsDocument;
     public ScaleMode Scale { get; set; } = ScaleMode.Shrink;
     /// <summary>对齐。</summary>
     public PageAlign Align { get; set; } = PageAlign.Center;
     public bool AutoRotate { get; set; } = true;
 
     public ColorMode ColorMode { get; set; } = ColorMode.Color;
-    public OrientationMode Orientation { get; set; } = OrientationMode.Auto;
+    public OrientationMode Orientation { get; set; } = OrientationMode.AsDocument;
     public DuplexMode Duplex { get; set; } = DuplexMode.Simplex;
 
     /// <summary>1 / 2 / 4 / 6 / 9 / 16。</summary>
@@ -59,7 +59,7 @@ public sealed class PrintSettings
     /// is in whichever language is active at that moment.
     /// </summary>
     public string OutputFolder { get; set; } = DefaultOutputFolder;
-    public CoverTemplate CoverTemplate { get; set; } = CoverTemplate.Standard;
+    public CoverTemplate CoverTemplate { get; set; } = CoverTemplate.FileNameWithMark;
     public bool CoverPage { get; set; }
     public bool ReportPage { get; set; }
     public string OutputNameTemplate { get; set; } = "{Index:000}_{FileNameNoExt}";

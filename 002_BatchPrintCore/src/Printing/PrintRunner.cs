@@ -496,7 +496,7 @@ public sealed class PrintRunner
             // Duplex is set only when the printer reports it can duplex; otherwise the driver
             // default stays. LongEdge maps to Vertical and ShortEdge to Horizontal in
             // System.Drawing's naming.
-            if (Duplex != DuplexMode.Off && doc.PrinterSettings.CanDuplex)
+            if (Duplex != DuplexMode.AsPrinter && doc.PrinterSettings.CanDuplex)
             {
                 doc.PrinterSettings.Duplex = Duplex switch
                 {
@@ -605,14 +605,14 @@ public sealed class PrintRunner
                 }
                 // Paper is matched only for one page per sheet; *100/72 turns points into
                 // hundredths of an inch, so 595x842 becomes about 826x1169.
-                if (s.PaperSize == PaperSizeKind.Auto && sheet.PagesPerSheet <= 1)
+                if (s.PaperSize == PaperSizeKind.AsDocument && sheet.PagesPerSheet <= 1)
                 {
                     want = MatchPaper(papers, ol.Width * 100f / 72f, ol.Height * 100f / 72f);
                 }
             }
             // A fixed size wins over any auto match; if the printer lacks that kind, want becomes
             // null and the current paper stays.
-            if (s.PaperSize != PaperSizeKind.Auto)
+            if (s.PaperSize != PaperSizeKind.AsDocument)
             {
                 var kind = s.PaperSize switch
                 {

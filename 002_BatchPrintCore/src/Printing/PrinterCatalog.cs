@@ -8,7 +8,7 @@
  */
 using System.Drawing.Printing;
 using BatchPrint.Core.Localization;
-using BatchPrint.Core.Models;
+using BatchPrint.Core.Model;
 using Microsoft.Win32;
 
 namespace BatchPrint.Core.Printing;

@@ -4,7 +4,7 @@
  * is derived from those counts and FatalError.
  */
 using BatchPrint.Core.Localization;
-using BatchPrint.Core.Models;
+using BatchPrint.Core.Model;
 
 namespace BatchPrint.Core.Printing;
 
