@@ -52,6 +52,31 @@ public sealed class NumericBox : UserControl
     private readonly TextBox _box;
     private readonly TextBlock _suffix;
 
+    public NumericBox()
+    {
+        _box = new TextBox { MinWidth = 56, BorderThickness = new Thickness(0), VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(4, 0, 4, 0) };
+        _box.LostFocus += Box_LostFocus;
+        _box.KeyDown += Box_KeyDown;
+        _box.PreviewKeyDown += Box_PreviewKeyDown;
+        _box.TextChanged += Box_TextChanged;
+        _box.Loaded += Box_Loaded;
+        _suffix = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
+
+        var spins = new UniformGrid { Rows = 2, Width = 18 };
+        spins.Children.Add(MakeSpin("\uE70E", 1));
+        spins.Children.Add(MakeSpin("\uE70D", -1));
+        var inner = new DockPanel();
+        DockPanel.SetDock(spins, Dock.Right);
+        inner.Children.Add(spins);
+        inner.Children.Add(_box);
+        var row = new StackPanel { Orientation = Orientation.Horizontal };
+        row.Children.Add(new Border { Height = 26, BorderThickness = new Thickness(1), BorderBrush = new SolidColorBrush(Color.FromRgb(0xA9, 0xB6, 0xC4)), Child = inner });
+        row.Children.Add(_suffix);
+        Content = row;
+        // The property callback runs only on changes, so the default value is written here.
+        Sync();
+    }
+
     // 调节钮用 RepeatButton: 按住可连续调
     private RepeatButton MakeSpin(string glyph, int delta)
     {

@@ -8,6 +8,7 @@
  * every binding.
  */
 using System.ComponentModel;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows.Media;
 using BatchPrint.Core.Formats;
@@ -130,8 +131,8 @@ public sealed class DocumentRow : Observable
 
 	public string StatusGlyph => _status switch
 	{
-		ItemStatus.Printing => "\uE768", // Play
-		ItemStatus.Printed => "\uE73E", // CheckMark
+		ItemStatus.Processing => "\uE768", // Play
+		ItemStatus.Succeeded => "\uE73E", // CheckMark
 		ItemStatus.Failed => "\uE711", // Cancel (X)
 		ItemStatus.Cancelled => "\uE711",
 		_ => ""
@@ -142,18 +143,18 @@ public sealed class DocumentRow : Observable
 	/// </summary>
 	public Brush StatusBrush => _status switch
 	{
-		ItemStatus.Printing => Brushes.DarkOrange,
-		ItemStatus.Printed => (Brush)Conv.ConvertFromString("#13A10E")!,
+		ItemStatus.Processing => Brushes.DarkOrange,
+		ItemStatus.Succeeded => (Brush)Conv.ConvertFromString("#13A10E")!,
 		ItemStatus.Failed => (Brush)Conv.ConvertFromString("#D13438")!,
 		_ => Brushes.Gray
 	};
 
 	public string? StatusTip => _status switch
 	{
-		ItemStatus.Printed => _error ?? L.T("打印成功"),
+		ItemStatus.Succeeded => _error ?? L.T("打印成功"),
 		ItemStatus.Failed => L.T("失败：") + _error,
 		ItemStatus.Cancelled => L.T("已取消"),
-		ItemStatus.Printing => L.T("正在打印…"),
+		ItemStatus.Processing => L.T("正在打印…"),
 		_ => null
 	};
 
@@ -199,7 +200,7 @@ public sealed class DocumentRow : Observable
 	public void ResetStatus()
 	{
 		// Both setters raise StatusTip, so the tooltip ends consistent whichever runs last.
-		Status = ItemStatus.Idle;
+		Status = ItemStatus.Pending;
 		Error = null;
 	}
 

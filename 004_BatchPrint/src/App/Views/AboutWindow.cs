@@ -32,7 +32,7 @@ public sealed class AboutWindow : DialogWindow
         // registered extensions joined by spaces. The final switch arm labels every kind not named
         // above.
         var formats = string.Join("\n", Enum.GetValues<FormatKind>().Select(k =>
-            $"• {(k switch { FormatKind.Pdf => "PDF", FormatKind.Image => L.T("图像"), FormatKind.Text => L.T("文本"), FormatKind.Word => "Word", FormatKind.Excel => "Excel", FormatKind.Powerpoint => "PowerPoint", FormatKind.Web => L.T("网页"), FormatKind.Xps => "XPS", _ => L.T("压缩包") })}{L.T("：")}{string.Join(" ", FormatRegistry.ExtensionsOf(k))}"));
+            $"• {(k switch { FormatKind.Pdf => "PDF", FormatKind.Image => L.T("图像"), FormatKind.Text => L.T("文本"), FormatKind.Word => "Word", FormatKind.Excel => "Excel", FormatKind.PowerPoint => "PowerPoint", FormatKind.Html => L.T("网页"), FormatKind.Xps => "XPS", _ => L.T("压缩包") })}{L.T("：")}{string.Join(" ", FormatRegistry.ExtensionsOf(k))}"));
 
         var openLogs = Ui.Secondary(L.T("打开日志文件夹"), (_, _) =>
         {

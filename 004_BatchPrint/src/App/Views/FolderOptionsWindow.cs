@@ -51,7 +51,7 @@ public sealed class FolderOptionsWindow : DialogWindow
         var presetRow = new WrapPanel { Margin = new Thickness(20, 6, 0, 0) };
         foreach (var (label, kind) in new[]
         {
-            ("PDF", FormatKind.Pdf), ("Word", FormatKind.Word), ("Excel", FormatKind.Excel), ("PPT", FormatKind.Powerpoint),
+            ("PDF", FormatKind.Pdf), ("Word", FormatKind.Word), ("Excel", FormatKind.Excel), ("PPT", FormatKind.PowerPoint),
             (L.T("图像"), FormatKind.Image), (L.T("文本"), FormatKind.Text),
         })
         {

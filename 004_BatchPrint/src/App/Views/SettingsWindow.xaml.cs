@@ -41,7 +41,7 @@ public partial class SettingsWindow : DialogWindow
 	/// EstimateWindow displays.
 	/// </summary>
 	private readonly Func<PrintSettings, (List<EstimateRow> Rows, int Pages, int Sheets)> _estimate;
-	private readonly PropertyGrid _advanced = new(isSettings: true);
+	private readonly PropertyGrid _advanced = new(searchable: true);
 	/// <summary>
 	/// Per-window list, because ColorChoices builds a new list on each access, so LoadAll can
 	/// append a custom colour without affecting any other list.
@@ -67,26 +67,26 @@ public partial class SettingsWindow : DialogWindow
 	{
 		new(L.T("按文档"), Collation.ByDocument),
 		new(L.T("按页"), Collation.ByPage),
-		new(L.T("同打印机设置"), Collation.Printer)
+		new(L.T("同打印机设置"), Collation.AsPrinter)
 	};
 
 	public static List<Opt> ColorOpts => new()
 	{
-		new(L.T("同打印机设置"), ColorMode.Printer),
+		new(L.T("同打印机设置"), ColorMode.AsPrinter),
 		new(L.T("彩色"), ColorMode.Color),
 		new(L.T("灰度"), ColorMode.Grayscale)
 	};
 
 	public static List<Opt> OrientationOpts => new()
 	{
-		new(L.T("同文档"), OrientationMode.Document),
+		new(L.T("同文档"), OrientationMode.AsDocument),
 		new(L.T("纵向"), OrientationMode.Portrait),
 		new(L.T("横向"), OrientationMode.Landscape)
 	};
 
 	public static List<Opt> DuplexOpts => new()
 	{
-		new(L.T("同打印机设置"), DuplexMode.Printer),
+		new(L.T("同打印机设置"), DuplexMode.AsPrinter),
 		new(L.T("单面"), DuplexMode.Simplex),
 		new(L.T("双面（长边翻转）"), DuplexMode.LongEdge),
 		new(L.T("双面（短边翻转）"), DuplexMode.ShortEdge)
@@ -109,7 +109,7 @@ public partial class SettingsWindow : DialogWindow
 
 	public static List<Opt> PaperOpts => new()
 	{
-		new(L.T("同文档"), PaperSizeKind.Document),
+		new(L.T("同文档"), PaperSizeKind.AsDocument),
 		new("A3", PaperSizeKind.A3),
 		new("A4", PaperSizeKind.A4),
 		new("A5", PaperSizeKind.A5),
@@ -120,7 +120,7 @@ public partial class SettingsWindow : DialogWindow
 
 	public static List<Opt> ScaleOpts => new()
 	{
-		new(L.T("仅缩小（大页缩小，小页原样）"), ScaleMode.ShrinkOnly),
+		new(L.T("仅缩小（大页缩小，小页原样）"), ScaleMode.Shrink),
 		new(L.T("适合纸张"), ScaleMode.Fit),
 		new(L.T("填满纸张（可能裁切）"), ScaleMode.Fill),
 		new(L.T("实际大小"), ScaleMode.ActualSize)
@@ -128,7 +128,7 @@ public partial class SettingsWindow : DialogWindow
 
 	public static List<Opt> CoverOpts => new()
 	{
-		new(L.T("文件名（带批印通标识）"), CoverTemplate.FileNameBranded),
+		new(L.T("文件名（带批印通标识）"), CoverTemplate.FileNameWithMark),
 		new(L.T("文件名"), CoverTemplate.FileName),
 		new(L.T("文件名（不含扩展名）"), CoverTemplate.FileNameNoExt),
 		new(L.T("文件夹名称"), CoverTemplate.FolderName),
