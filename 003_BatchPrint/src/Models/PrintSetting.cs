@@ -8,4 +8,5 @@ public class PrintSetting
     public PageOrientation LayoutOrientation;
     public PageLayoutMethod LayoutMethod;
     public bool MiddleLine;
+    public int PrintCopies = 1;
 }

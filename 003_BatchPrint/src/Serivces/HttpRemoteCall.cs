@@ -13,6 +13,7 @@ namespace BatchPrint.Serivces
     /// </summary>
     partial class HttpRemoteCall
     {
+        private readonly HttpClient _httpClient = new HttpClient();
 
         /// <summary>
         /// 设置请求超时时间
@@ -20,6 +21,7 @@ namespace BatchPrint.Serivces
         /// <param name="seconds">超时时间（秒）</param>
         public void SetTimeout(int seconds)
         {
+            _httpClient.Timeout = TimeSpan.FromSeconds(seconds);
         }
 
         /// <summary>
@@ -28,6 +30,7 @@ namespace BatchPrint.Serivces
         /// <param name="token">认证令牌</param>
         public void SetBearerToken(string token)
         {
+            _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         }
 
         /// <summary>
@@ -37,6 +40,8 @@ namespace BatchPrint.Serivces
         /// <param name="value">头值</param>
         public void SetDefaultHeader(string key, string value)
         {
+            _httpClient.DefaultRequestHeaders.Remove(key);
+            _httpClient.DefaultRequestHeaders.Add(key, value);
         }
 
         /// <summary>

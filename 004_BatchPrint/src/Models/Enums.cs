@@ -12,6 +12,11 @@ namespace BatchPrint.Models
         NotInvoice = 2,
 
         Fail = 3,
+
+        /// <summary>
+        /// 已存在
+        /// </summary>
+        EXIST = 4,
     }
     public enum PRINTJOB_STATUS
     {
@@ -59,6 +64,11 @@ namespace BatchPrint.Models
         /// <summary>
         /// 两个A5页面平均位置打印
         /// </summary>
-        Average2 = 2
+        Average2 = 2,
+
+        /// <summary>
+        /// 贴边模式（排版见 PrintLayout.MakePrintPages）
+        /// </summary>
+        Stick_2_Top = 3
     }
 }

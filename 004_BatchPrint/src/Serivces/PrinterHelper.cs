@@ -11,7 +11,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using BatchPrint.Base;
 using Helper.Common;
-using HandyControl.Tools;
 
 namespace BatchPrint.Serivces
 {

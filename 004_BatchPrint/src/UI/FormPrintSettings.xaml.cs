@@ -1,9 +1,6 @@
 using BatchPrint.Base;
 using BatchPrint.Models;
 using BatchPrint.Serivces;
-using HandyControl.Data;
-using HandyControl.Tools;
-using HandyControl.Tools.Extension;
 using Helper.Common;
 using System;
 using System.Collections.Generic;
@@ -197,10 +194,12 @@ namespace BatchPrint.UI
 
         private void PagePrev_Click(object sender, RoutedEventArgs e)
         {
+            if (lst_InvoiceThumbnail.SelectedIndex > 0) lst_InvoiceThumbnail.SelectedIndex--;
         }
 
         private void PageNext_Click(object sender, RoutedEventArgs e)
         {
+            if (lst_InvoiceThumbnail.SelectedIndex < lst_InvoiceThumbnail.Items.Count - 1) lst_InvoiceThumbnail.SelectedIndex++;
         }
 
         private void ButtonOpenPrintDriverProperty_OnClick(object sender, RoutedEventArgs e)
@@ -366,6 +365,12 @@ namespace BatchPrint.UI
                             Logger.Info("打印预览页面生成完成。");
                             LoadImages();
                             lst_InvoiceThumbnail.SelectedIndex = 0;
+                            if (_printWhenPreviewReady)
+                            {
+                                _printWhenPreviewReady = false;
+                                int job_id = PrinterHelper.PrintImages(Config.PrinterName, Config.DM, _printSettings.PrintCopies, PrintLayout.Instance.PrintPages);
+                                lbl_WorkStatus.Content = $"已生成打印任务{job_id}";
+                            }
 
                             Logger.Info("已创建打印文档并关联预览界面");
                         });
@@ -398,11 +403,15 @@ namespace BatchPrint.UI
             pd.PrintQueue = pq;
             pd.PrintTicket.PageMediaSize = _printSettings.PaperSize;
             pd.PrintTicket.PageOrientation = _printSettings.LayoutOrientation;
+            // 预览页在后台线程生成，生成完成后按保存的打印机设置打印这些页面。
+            ApplyPrintSettings(true);
+            _printWhenPreviewReady = true;
 
             Logger.Info("已发起打印任务。");
         }
 
         private List<string> _imagePaths = new List<string>();
+        private bool _printWhenPreviewReady;
         private double _currentScale = 0.15;
 
         private void LoadImages()
@@ -450,6 +459,7 @@ namespace BatchPrint.UI
             if (lst_InvoiceThumbnail.SelectedIndex >= 0 && _imagePaths.Count() > lst_InvoiceThumbnail.SelectedIndex)
             {
                 var imgPath = _imagePaths[lst_InvoiceThumbnail.SelectedIndex];
+                txtBox_PageIndex.Text = $"{lst_InvoiceThumbnail.SelectedIndex + 1}/{_imagePaths.Count}";
                 Logger.Trace("正在加载页面图片：" + imgPath);
 
                 var img = PrintLayout.LoadBitmapImageFromPath(imgPath);
