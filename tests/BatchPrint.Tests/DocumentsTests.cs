@@ -16,8 +16,8 @@ public class DocumentsTests
     {
         var (code, output, _) = Cli(MixedFolder(), "--estimate");
         Assert.Equal(0, code);
-        Assert.Equal([("a.pdf", 2), ("b.pdf", 1), ("c.png", 1), ("d.txt", 1), ("e.zip › inner.pdf", 3)], Rows(output));
-        Assert.Equal(8, Json(output).GetProperty("sheets").GetInt32());
+        Assert.Equal([("a.pdf", 2), ("b.pdf", 1), ("c.png", 1), ("d.txt", 1), ("e.zip › inner.pdf", 3), ("f.xps", 2)], Rows(output));
+        Assert.Equal(10, Json(output).GetProperty("sheets").GetInt32());
     }
 
     [Fact]
@@ -68,6 +68,18 @@ public class DocumentsTests
         Assert.Equal(2, code);
         Assert.Contains("File not found: " + missing, err);
         Assert.Contains("Invalid arguments: There are no files to print", err);
+    }
+
+    [Fact]
+    public void An_XPS_page_has_its_own_size_and_draws_its_shapes_and_text()
+    {
+        using var src = BatchPrint.Core.Formats.FormatRegistry.Open(Xps(Path.Combine(NewDir(), "x.xps"), (816, 1056), (1056, 816)), null);
+        Assert.Equal(2, src.PageCount);
+        Assert.Equal(new System.Drawing.SizeF(792, 612), src.GetPageSize(1));
+        using var page = src.Render(0, 96);
+        Assert.Equal(System.Drawing.Color.Blue.ToArgb(), page.GetPixel(200, 200).ToArgb());
+        var text = Enumerable.Range(96, 200).SelectMany(x => Enumerable.Range(450, 60).Select(y => page.GetPixel(x, y).R));
+        Assert.Contains(text, r => r < 100);
     }
 
     [Fact]

@@ -71,7 +71,22 @@ static class TestKit
         return path;
     }
 
-    /// <summary>A folder with a 2-page and a 1-page PDF, an image, a text file and a zip of a 3-page PDF.</summary>
+    /// <summary>An XPS document: each page (96 dpi units) has a blue square at (96,96)-(396,296) and a line of text.</summary>
+    public static string Xps(string path, params (int W, int H)[] pages)
+    {
+        using var z = ZipFile.Open(path, ZipArchiveMode.Create);
+        void Part(string name, string xml) { using var w = new StreamWriter(z.CreateEntry(name).Open()); w.Write(xml); }
+        const string ns = "http://schemas.microsoft.com/xps/2005/06";
+        Part("FixedDocumentSequence.fdseq", $"<FixedDocumentSequence xmlns='{ns}'><DocumentReference Source='Documents/1/FixedDocument.fdoc'/></FixedDocumentSequence>");
+        Part("Documents/1/FixedDocument.fdoc", $"<FixedDocument xmlns='{ns}'>{string.Concat(pages.Select((_, i) => $"<PageContent Source='Pages/{i + 1}.fpage'/>"))}</FixedDocument>");
+        for (int i = 0; i < pages.Length; i++)
+            Part($"Documents/1/Pages/{i + 1}.fpage", $"<FixedPage xmlns='{ns}' Width='{pages[i].W}' Height='{pages[i].H}'>"
+                + "<Path Data='M 96,96 L 396,96 L 396,296 L 96,296 Z' Fill='#FF0000FF'/>"
+                + "<Canvas RenderTransform='1,0,0,1,0,400'><Glyphs UnicodeString='Hello' OriginX='96' OriginY='100' FontRenderingEmSize='48' Fill='#000000'/></Canvas></FixedPage>");
+        return path;
+    }
+
+    /// <summary>A folder with a 2-page and a 1-page PDF, an image, a text file, a zip of a 3-page PDF and a 2-page XPS.</summary>
     public static string MixedFolder()
     {
         string d = NewDir();
@@ -81,6 +96,7 @@ static class TestKit
         File.WriteAllText(Path.Combine(d, "d.txt"), "line\n");
         string inner = Pdf(Path.Combine(NewDir(), "inner.pdf"), "Z1", "Z2", "Z3");
         using (var z = ZipFile.Open(Path.Combine(d, "e.zip"), ZipArchiveMode.Create)) z.CreateEntryFromFile(inner, "inner.pdf");
+        Xps(Path.Combine(d, "f.xps"), (816, 1056), (1056, 816));
         return d;
     }
 

@@ -2,7 +2,7 @@
  * Maps file extensions to the document kinds of FormatKind and opens a file as an IPageSource. PDF
  * opens directly; Word, Excel and PowerPoint go through OfficeConverter and web pages through
  * Microsoft Edge to a temporary PDF, which PdfPageSource reads whole before the file is deleted.
- * Images and plain text have page sources of their own. Archives are expanded before they are
+ * Images, plain text and XPS have page sources of their own. Archives are expanded before they are
  * opened (see ArchiveExpander).
  */
 using System.Diagnostics;
@@ -53,7 +53,7 @@ public static class FormatRegistry
             case FormatKind.Word or FormatKind.Excel or FormatKind.PowerPoint:
                 return ViaTempPdf(tmp => OfficeConverter.Convert(path, kind, password, tmp, ct));
             case FormatKind.Html: return ViaTempPdf(tmp => EdgeToPdf(path, tmp, ct));
-            case FormatKind.Xps: throw new PrintException(L.T("暂不支持打印 XPS 文档"));
+            case FormatKind.Xps: return new XpsPageSource(path);
             default: throw new PrintException(L.T("压缩包需要先展开：") + path);
         }
     }
