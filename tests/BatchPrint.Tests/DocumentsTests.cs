@@ -87,11 +87,13 @@ public class DocumentsTests
     {
         string d = NewDir();
         File.WriteAllText(Path.Combine(d, "broken.pdf"), "not a pdf");
+        File.WriteAllText(Path.Combine(d, "broken.zip"), "not a zip");
         Pdf(Path.Combine(d, "ok.pdf"), "1");
         var (code, output, _) = Cli(d, "--estimate");
         Assert.Equal(1, code);
         var rows = Json(output).GetProperty("rows").EnumerateArray().ToList();
-        Assert.NotEqual(JsonValueKind.Undefined, rows[0].GetProperty("Error").ValueKind);
+        Assert.Equal(["broken.pdf", "broken.zip", "ok.pdf"], rows.Select(r => r.GetProperty("Name").GetString()));
+        Assert.All(rows.Take(2), r => Assert.Equal(JsonValueKind.String, r.GetProperty("Error").ValueKind));
         Assert.Equal(1, Json(output).GetProperty("sheets").GetInt32());
     }
 }

@@ -56,6 +56,16 @@ public class PrintTests
     }
 
     [Fact]
+    public void After_printing_the_post_action_moves_the_printed_sources()
+    {
+        var (a, b, _) = ThreeDocs();
+        string target = Path.Combine(NewDir(), "done");
+        Assert.Equal(0, Cli(a, b, "--printer", PdfQueue, "--set", "PostAction=Move", "--set", "PostFolder=" + target).Code);
+        Assert.False(File.Exists(a));
+        Assert.True(File.Exists(Path.Combine(target, "a.pdf")) && File.Exists(Path.Combine(target, "b.pdf")));
+    }
+
+    [Fact]
     public void Ctrl_C_during_a_run_still_prints_the_summary_with_the_cancelled_count()
     {
         var (a, b, c) = ThreeDocs();
