@@ -74,7 +74,7 @@ public static class Compositor
         catch { color = Color.Red; }
         using var brush = new SolidBrush(Color.FromArgb(w.Opacity * 255 / 100, color));
         using var font = PrintFont((float)w.FontSize, FontStyle.Bold);
-        var ts = g.MeasureString(text, font);
+        var ts = Measure(text, font);
         float m = area.Width / 20;
         float cx = w.Position switch
         {
@@ -114,10 +114,10 @@ public static class Compositor
         using var small = PrintFont(12);
         var box = new RectangleF(area.X + area.Width / 10, area.Y + area.Height / 3, area.Width * 0.8f, area.Height / 3);
         var center = new StringFormat { Alignment = StringAlignment.Center };
-        g.DrawString(title, font, Brushes.Black, box, center);
+        float below = Text(g, title, font, box.X, box.Y, box.Width, height: box.Height, format: center).Bottom;
         if (template == CoverTemplate.FileNameWithMark)
         {
-            float y = box.Y + g.MeasureString(title, font, (int)box.Width).Height + 20;
+            float y = below + 20;
             g.FillRectangle(Brushes.Black, box.X + box.Width / 4, y, box.Width / 2, 8);
         }
         else if (template == CoverTemplate.Details)
@@ -127,8 +127,8 @@ public static class Compositor
                 L.F("页数：{0}", pages),
                 L.T("位置：") + Macros.Expand("{FolderPath}", mc),
                 L.T("打印时间：") + Macros.Expand("{Date} {Time}", mc));
-            float y = box.Y + g.MeasureString(title, font, (int)box.Width).Height + 30;
-            g.DrawString(details, small, Brushes.Black, new RectangleF(box.X, y, box.Width, area.Bottom - y), center);
+            float y = below + 30;
+            Text(g, details, small, box.X, y, box.Width, height: area.Bottom - y, format: center);
         }
     }
 
@@ -163,15 +163,25 @@ public static class Compositor
     }
 
     /// <summary>
-    /// Draws text with its top left corner at (x, y), cut at width when one is given. The position
-    /// goes through the transform, so text stays in step with lines and images on every printer.
+    /// Draws text as outlines, with its top left corner at (x, y), or inside the box of the given
+    /// width and height when one is given. Outlines go through the transform like lines and images
+    /// do, so text stays in step with them on every printer. Returns the bounds of what was drawn.
     /// </summary>
-    internal static void Text(Graphics g, string s, Font font, float x, float y, float width = 0, Brush? brush = null)
+    /// <summary>The size of the text's outlines, in the font's units.</summary>
+    internal static SizeF Measure(string s, Font font)
     {
-        var state = g.Save();
-        g.TranslateTransform(x, y);
-        if (width > 0) g.DrawString(s, font, brush ?? Brushes.Black, new RectangleF(0, 0, width, font.Size * 1.6f));
-        else g.DrawString(s, font, brush ?? Brushes.Black, 0, 0);
-        g.Restore(state);
+        using var path = new GraphicsPath();
+        path.AddString(s, font.FontFamily, (int)font.Style, font.Size, PointF.Empty, StringFormat.GenericDefault);
+        return path.GetBounds().Size;
+    }
+
+    internal static RectangleF Text(Graphics g, string s, Font font, float x, float y, float width = 0, Brush? brush = null,
+        float height = 0, StringFormat? format = null)
+    {
+        using var path = new GraphicsPath();
+        var box = new RectangleF(x, y, width > 0 ? width : 1e6f, height > 0 ? height : font.Size * 1.6f);
+        path.AddString(s, font.FontFamily, (int)font.Style, font.Size, box, format ?? StringFormat.GenericDefault);
+        g.FillPath(brush ?? Brushes.Black, path);
+        return path.GetBounds();
     }
 }
