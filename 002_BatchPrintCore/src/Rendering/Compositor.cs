@@ -147,6 +147,8 @@ public static class Compositor
         y += lh;
         g.DrawLine(Pens.Black, x, y, right, y);
         y += lh / 4;
+        // One line a cell: long names are cut with an ellipsis.
+        using var cell = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter };
         for (int n = 0; n < lines.Count; n++)
         {
             if (y + 2 * lh > area.Bottom - 50)
@@ -157,14 +159,14 @@ public static class Compositor
             var l = lines[n];
             string[] cells = [l.Name, l.TypeName, l.Status, l.PrintedSides.ToString()];
             for (int i = 0; i < cells.Length; i++)
-                Text(g, cells[i], font, col[i], y, (i + 1 < col.Length ? col[i + 1] : right) - col[i] - 6);
+                Text(g, cells[i], font, col[i], y, (i + 1 < col.Length ? col[i + 1] : right) - col[i] - 6, format: cell);
             y += lh;
         }
     }
 
     /// <summary>
-    /// Draws text as outlines, with its top left corner at (x, y), or inside the box of the given
-    /// width and height when one is given. Outlines go through the transform like lines and images
+    /// Draws text as outlines, with its top left corner at (x, y), or inside (and cut to) the box of
+    /// the given width and height when one is given. Outlines go through the transform like lines and images
     /// do, so text stays in step with them on every printer. Returns the bounds of what was drawn.
     /// </summary>
     /// <summary>The size of the text's outlines, in the font's units.</summary>
@@ -181,7 +183,10 @@ public static class Compositor
         using var path = new GraphicsPath();
         var box = new RectangleF(x, y, width > 0 ? width : 1e6f, height > 0 ? height : font.Size * 1.6f);
         path.AddString(s, font.FontFamily, (int)font.Style, font.Size, box, format ?? StringFormat.GenericDefault);
+        var state = g.Save();
+        g.SetClip(box, CombineMode.Intersect);
         g.FillPath(brush ?? Brushes.Black, path);
+        g.Restore(state);
         return path.GetBounds();
     }
 }
