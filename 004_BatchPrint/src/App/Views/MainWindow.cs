@@ -304,7 +304,14 @@ public sealed class MainWindow : Window
         UpdateStatus();
     }
 
-    /// <summary>在后台读出页数；打不开的文件记为 -1。</summary>
+    /// <summary>文档的页数；打不开的文件记为 -1。</summary>
+    private static int PagesOf(DocumentItem it)
+    {
+        try { using var src = FormatRegistry.Open(it.Path, it.Overrides?.Password); return src.PageCount; }
+        catch { return -1; }
+    }
+
+    /// <summary>在后台读出页数。</summary>
     private void CountPages(List<DocumentRow> rows)
     {
         foreach (var r in rows) r.PageCount = -2;
@@ -312,9 +319,7 @@ public sealed class MainWindow : Window
         {
             foreach (var r in rows)
             {
-                int n;
-                try { using var src = FormatRegistry.Open(r.Item.Path, r.Item.Overrides?.Password); n = src.PageCount; }
-                catch { n = -1; }
+                int n = PagesOf(r.Item);
                 Dispatcher.BeginInvoke(() => r.PageCount = n);
             }
         });
@@ -345,12 +350,7 @@ public sealed class MainWindow : Window
     private (List<EstimateRow>, int, int) Estimate(PrintSettings s)
     {
         var items = _rows.Select(r => r.Item).ToList();
-        var counts = _rows.Select(r =>
-        {
-            if (r.PageCount >= 0) return r.PageCount;
-            try { using var src = FormatRegistry.Open(r.Item.Path, r.Item.Overrides?.Password); return src.PageCount; }
-            catch { return -1; }
-        }).ToList();
+        var counts = _rows.Select(r => r.PageCount >= 0 ? r.PageCount : PagesOf(r.Item)).ToList();
         var rows = Estimator.Estimate(items, counts, s, out int sheets, out _);
         return (rows, rows.Sum(r => r.Sides) + (s.ReportPage ? 1 : 0), sheets);
     }
