@@ -83,6 +83,21 @@ public class DocumentsTests
     }
 
     [Fact]
+    public void A_text_file_wraps_long_lines_and_draws_them_at_print_size()
+    {
+        string txt = Path.Combine(NewDir(), "t.txt");
+        File.WriteAllText(txt, new string('x', 100) + "\n" + string.Concat(Enumerable.Repeat("line\n", 60)));
+        using var src = BatchPrint.Core.Formats.FormatRegistry.Open(txt, null);
+        Assert.Equal(2, src.PageCount);
+        using var page = src.Render(0, 144);
+        // At 144 dpi a point is 2 pixels: 54 pt margins, 14 pt lines; the first two lines hold the 100 x's.
+        bool Ink(int x0, int x1, int y0, int y1) =>
+            Enumerable.Range(2 * x0, 2 * (x1 - x0)).Any(x => Enumerable.Range(2 * y0, 2 * (y1 - y0)).Any(y => page.GetPixel(x, y).R < 128));
+        Assert.True(Ink(54, 300, 54, 68) && Ink(54, 100, 68, 82));
+        Assert.False(Ink(0, 50, 0, 842) || Ink(0, 595, 0, 50));
+    }
+
+    [Fact]
     public void A_file_that_cannot_be_opened_gets_an_error_row_and_exit_code_1()
     {
         string d = NewDir();

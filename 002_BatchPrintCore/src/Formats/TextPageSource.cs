@@ -48,9 +48,10 @@ public sealed class TextPageSource : IPageSource
         bmp.SetResolution(dpi, dpi);
         using var g = Graphics.FromImage(bmp);
         g.Clear(Color.White);
-        g.PageUnit = GraphicsUnit.Point;
+        // Drawn in points: the transform scales them to pixels.
+        g.ScaleTransform(k, k);
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-        using var font = new Font(Localization.Loc.PrintFont, FontPt, GraphicsUnit.Point);
+        using var font = new Font(Localization.Loc.PrintFont, FontPt, GraphicsUnit.World);
         var lines = _pages[index];
         for (int i = 0; i < lines.Count; i++)
             g.DrawString(lines[i], font, Brushes.Black, Margin, Margin + i * LinePt);
