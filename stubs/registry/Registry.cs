@@ -34,23 +34,21 @@ internal sealed class RegistryKey : IDisposable
         string want = _path + "\\" + name.Trim('\\');
         if (!File.Exists(Registry.StoreFile)) return null;
         // A key counts as present when its header appears, even with no values.
-        return File.ReadLines(Registry.StoreFile).Any(l => l.Trim().Equals("[" + want + "]", StringComparison.OrdinalIgnoreCase))
-            ? new RegistryKey(want, Collect(want)) : null;
-    }
-
-    private static Dictionary<string, string> Collect(string key)
-    {
-        var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, string>? values = null;
         bool inKey = false;
         foreach (string raw in File.ReadAllLines(Registry.StoreFile))
         {
             string line = raw.Trim();
-            if (line.StartsWith('[') && line.EndsWith(']')) inKey = line[1..^1].Equals(key, StringComparison.OrdinalIgnoreCase);
+            if (line.StartsWith('[') && line.EndsWith(']'))
+            {
+                inKey = line[1..^1].Equals(want, StringComparison.OrdinalIgnoreCase);
+                if (inKey) values ??= new(StringComparer.OrdinalIgnoreCase);
+            }
             else if (inKey && line.Length > 1 && line.StartsWith('"') && line.EndsWith('"')
                      && line.IndexOf("\"=\"", StringComparison.Ordinal) is int eq and > 0)
-                values[line[1..eq]] = line[(eq + 3)..^1];
+                values![line[1..eq]] = line[(eq + 3)..^1];
         }
-        return values;
+        return values is null ? null : new RegistryKey(want, values);
     }
 
     public object? GetValue(string name) => _values.TryGetValue(name, out var v) ? v : null;
