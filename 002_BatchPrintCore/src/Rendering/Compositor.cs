@@ -88,10 +88,16 @@ public static class Compositor
             WatermarkPosition.BottomLeft or WatermarkPosition.BottomCenter or WatermarkPosition.BottomRight => area.Bottom - m - ts.Height / 2,
             _ => area.Top + area.Height / 2,
         };
+        TurnedText(g, text, font, brush, new PointF(cx, cy), (float)w.Angle, ts);
+    }
+
+    /// <summary>Draws text of the given measured size centred on a point, turned by angle degrees.</summary>
+    internal static void TurnedText(Graphics g, string s, Font font, Brush brush, PointF centre, float angle, SizeF size)
+    {
         var state = g.Save();
-        g.TranslateTransform(cx, cy);
-        g.RotateTransform((float)w.Angle);
-        Text(g, text, font, -ts.Width / 2, -ts.Height / 2, brush: brush);
+        g.TranslateTransform(centre.X, centre.Y);
+        g.RotateTransform(angle);
+        Text(g, s, font, -size.Width / 2, -size.Height / 2, brush: brush);
         g.Restore(state);
     }
 

@@ -13,11 +13,7 @@ public static class TrialMark
         string text = L.T("批印通 试用版");
         using var font = new Font(Loc.PrintFont, Math.Min(area.Width, area.Height) / 9, FontStyle.Bold, GraphicsUnit.World);
         using var brush = new SolidBrush(Color.FromArgb(90, 128, 128, 128));
-        var size = Compositor.Measure(text, font);
-        var state = g.Save();
-        g.TranslateTransform(area.Left + area.Width / 2, area.Top + area.Height / 2);
-        g.RotateTransform(-(float)(Math.Atan2(area.Height, area.Width) * 180 / Math.PI));
-        Compositor.Text(g, text, font, -size.Width / 2, -size.Height / 2, brush: brush);
-        g.Restore(state);
+        Compositor.TurnedText(g, text, font, brush, new PointF(area.Left + area.Width / 2, area.Top + area.Height / 2),
+            -(float)(Math.Atan2(area.Height, area.Width) * 180 / Math.PI), Compositor.Measure(text, font));
     }
 }
