@@ -20,18 +20,23 @@ public static class LicenseManager
 
     public static int ProductMajorVersion => typeof(LicenseManager).Assembly.GetName().Version?.Major ?? 1;
 
-    public static LicenseState Current
+    /// <summary>
+    /// Read and checked once: PrintRunner asks IsTrial for every sheet it draws. Register and
+    /// Unregister replace it.
+    /// </summary>
+    static LicenseState? _current;
+
+    public static LicenseState Current => _current ??= Read();
+
+    static LicenseState Read()
     {
-        get
-        {
-            string[] saved;
-            try { saved = File.Exists(StoreFile) ? File.ReadAllLines(StoreFile) : []; }
-            catch (IOException e) { return new LicenseState(false, e.Message, null); }
-            if (saved.Length == 0 || saved[0].Length == 0) return new LicenseState(false, null, null);
-            string? response = saved.Length > 1 && saved[1].Length > 0 ? saved[1] : null;
-            var (ok, problem) = LicenseServer.Check(saved[0], response, RequestCode());
-            return new LicenseState(ok, ok ? null : problem, saved[0]);
-        }
+        string[] saved;
+        try { saved = File.Exists(StoreFile) ? File.ReadAllLines(StoreFile) : []; }
+        catch (IOException e) { return new LicenseState(false, e.Message, null); }
+        if (saved.Length == 0 || saved[0].Length == 0) return new LicenseState(false, null, null);
+        string? response = saved.Length > 1 && saved[1].Length > 0 ? saved[1] : null;
+        var (ok, problem) = LicenseServer.Check(saved[0], response, RequestCode());
+        return new LicenseState(ok, ok ? null : problem, saved[0]);
     }
 
     public static bool IsTrial => !Current.IsLicensed;
@@ -44,12 +49,13 @@ public static class LicenseManager
         if (!ok) return new LicenseState(false, problem, key);
         Directory.CreateDirectory(AppPaths.DataDir);
         File.WriteAllLines(StoreFile, [key, response ?? ""]);
-        return new LicenseState(true, null, key);
+        return _current = new LicenseState(true, null, key);
     }
 
     public static void Unregister()
     {
         if (File.Exists(StoreFile)) File.Delete(StoreFile);
+        _current = null;
     }
 
     /// <summary>离线激活请求码：机器名、用户名和主版本号的摘要，按 5 组 5 位写出。</summary>
