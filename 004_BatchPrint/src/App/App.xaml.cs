@@ -39,12 +39,14 @@ public partial class App : System.Windows.Application
         // 应用本地化字体覆盖 —— 必须在任何窗口创建之前。
         Controls.LocFonts.Apply();
 
-        Core.Cli.CommandLine cli;
+        Views.MainWindow main;
         try
         {
-            cli = Core.Cli.CommandLine.Parse(e.Args);
+            // The window builds the settings and the list from the command line, which throws for
+            // an unknown or unconvertible --set and an unreadable --settings or --list file.
+            main = new Views.MainWindow(Core.Cli.CommandLine.Parse(e.Args));
         }
-        catch (ArgumentException ex)
+        catch (Exception ex) when (ex is ArgumentException or FormatException)
         {
             Controls.MessageWindow.Error(ex.Message + System.Environment.NewLine
                 + System.Environment.NewLine + Core.Cli.CommandLine.Usage
@@ -54,7 +56,6 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        var main = new Views.MainWindow(cli);
         MainWindow = main;
         main.Show();
     }

@@ -461,6 +461,10 @@ namespace BatchPrint.Serivces
                                 {
                                     _DrawStamp(visual, drawingContext, stamp_text[1], stamp_file[1], bitmapimage2.PixelWidth * scale + left - Config.ImageDPI * StampRightOffsetMultiplier, _page_image_size.Y / 2 + stamp_offset);
                                 }
+                                if (_print_settings.MiddleLine) // 分隔线：横穿页面中部
+                                {
+                                    drawingContext.DrawLine(new Pen(Brushes.Black, Config.ImageDPI / 96.0), new Point(0, _page_image_size.Y / 2), new Point(_page_image_size.X, _page_image_size.Y / 2));
+                                }
                                 bitmapimage2 = null;
                             }
                         }
@@ -505,6 +509,10 @@ namespace BatchPrint.Serivces
                                 if (File.Exists(stamp_file[1]))
                                 {
                                     _DrawStamp(visual, drawingContext, stamp_text[1], stamp_file[1], bitmapimage2.PixelWidth * scale + _page_image_size.X / 2 - Config.ImageDPI * StampRightOffsetMultiplier, top + stamp_offset);
+                                }
+                                if (_print_settings.MiddleLine) // 分隔线：纵贯页面中部
+                                {
+                                    drawingContext.DrawLine(new Pen(Brushes.Black, Config.ImageDPI / 96.0), new Point(_page_image_size.X / 2, 0), new Point(_page_image_size.X / 2, _page_image_size.Y));
                                 }
                                 bitmapimage2 = null;
                             }

@@ -339,6 +339,7 @@ namespace BatchPrint.UI
                 if (w <= 500 || h <= 500)
                 {
                     Logger.Error("打印页面宽高太小，请检查打印机驱动的纸张设置。");
+                    _printWhenPreviewReady = false;
                     System.Windows.MessageBox.Show("打印页面宽高太小，请检查打印机驱动的纸张设置。", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -368,8 +369,15 @@ namespace BatchPrint.UI
                             if (_printWhenPreviewReady)
                             {
                                 _printWhenPreviewReady = false;
-                                int job_id = PrinterHelper.PrintImages(Config.PrinterName, Config.DM, _printSettings.PrintCopies, PrintLayout.Instance.PrintPages);
-                                lbl_WorkStatus.Content = $"已生成打印任务{job_id}";
+                                try
+                                {
+                                    int job_id = PrinterHelper.PrintImages(Config.PrinterName, Config.DM, _printSettings.PrintCopies, PrintLayout.Instance.PrintPages);
+                                    lbl_WorkStatus.Content = $"已生成打印任务{job_id}";
+                                }
+                                catch (Exception ex)
+                                {
+                                    System.Windows.MessageBox.Show("打印失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                                }
                             }
 
                             Logger.Info("已创建打印文档并关联预览界面");
@@ -383,6 +391,7 @@ namespace BatchPrint.UI
             catch(Exception ex)
             {
                 Logger.Error("生成打印预览页面失败：" + ex.Message);
+                _printWhenPreviewReady = false;
                 System.Windows.MessageBox.Show("生成打印预览页面失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -395,6 +404,8 @@ namespace BatchPrint.UI
 
         private void ButtonPrint_OnClick(object sender, RoutedEventArgs e)
         {
+            // 预览页在后台线程生成，生成完成后按保存的打印机设置打印这些页面；生成失败时不打印。
+            _printWhenPreviewReady = true;
             CreatePrintPreview();
 
             PrintDialog pd = new();
@@ -403,9 +414,7 @@ namespace BatchPrint.UI
             pd.PrintQueue = pq;
             pd.PrintTicket.PageMediaSize = _printSettings.PaperSize;
             pd.PrintTicket.PageOrientation = _printSettings.LayoutOrientation;
-            // 预览页在后台线程生成，生成完成后按保存的打印机设置打印这些页面。
             ApplyPrintSettings(true);
-            _printWhenPreviewReady = true;
 
             Logger.Info("已发起打印任务。");
         }

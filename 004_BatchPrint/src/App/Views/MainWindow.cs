@@ -51,6 +51,7 @@ public sealed class MainWindow : Window
     private Button _print = null!, _stop = null!;
     private CancellationTokenSource? _cts;
     private RunResult? _last;
+    private bool _closeRequested;
 
     public MainWindow(CommandLine cli)
     {
@@ -68,16 +69,19 @@ public sealed class MainWindow : Window
 
         var (items, problems) = cli.BuildItems();
         Add(items);
+        // A printer named on the command line that cannot be used is reported, and --print does not run.
+        string? badPrinter = cli.Printer is null ? null : PrinterCatalog.Validate(cli.Printer);
         Loaded += (_, _) =>
         {
             if (problems.Count > 0) MessageWindow.Error(string.Join("\n", problems));
             if (cli.Estimate) ShowEstimate();
-            if (cli.Print) StartPrint();
+            if (cli.Print) StartPrint(badPrinter);
+            else if (badPrinter is not null) MessageWindow.Error(badPrinter);
         };
         Closing += (_, e) =>
         {
             // A running job is stopped first; the window closes once the run has ended.
-            if (_cts is not null) { e.Cancel = true; _cts.Cancel(); return; }
+            if (_cts is not null) { e.Cancel = true; _closeRequested = true; _cts.Cancel(); return; }
             Save();
         };
     }
@@ -132,10 +136,11 @@ public sealed class MainWindow : Window
         AutomationProperties.SetAutomationId(languages, "Language");
         languages.Items.Add(new Opt(L.T("自动"), Loc.Auto));
         foreach (var l in Loc.Languages) languages.Items.Add(new Opt(l.NativeName, l.Code));
-        languages.SelectedItem = languages.Items.Cast<Opt>().FirstOrDefault(o => Equals(o.Value, _language)) ?? languages.Items[0];
+        // The box shows the language in effect, which --lang may have set instead of the saved choice.
+        languages.SelectedItem = languages.Items.Cast<Opt>().FirstOrDefault(o => Equals(o.Value, Loc.Preference)) ?? languages.Items[0];
         languages.SelectionChanged += (_, _) =>
         {
-            if (languages.SelectedItem is not Opt { Value: string code } || code == _language) return;
+            if (languages.SelectedItem is not Opt { Value: string code } || code == Loc.Preference) return;
             _language = code;
             Loc.Set(code);
             LocFonts.Apply();
@@ -159,8 +164,12 @@ public sealed class MainWindow : Window
         _grid.Columns.Add(Ui.Col(L.T("类型"), "TypeName", 90));
         _grid.Columns.Add(Ui.Col(L.T("页数"), "PagesText", 50, right: true));
         _grid.Columns.Add(Ui.Col(L.T("份数"), "CopiesText", 50, right: true));
-        _grid.Columns.Add(Ui.Col(L.T("页码范围"), "RangeText", 90));
-        _grid.Columns.Add(Ui.Col(L.T("纸张来源"), "PaperSourceText", 100));
+        var range = Ui.Col(L.T("页码范围"), "RangeText", 90);
+        range.ElementStyle = BoldWhen("RangeBold");
+        _grid.Columns.Add(range);
+        var paperSource = Ui.Col(L.T("纸张来源"), "PaperSourceText", 100);
+        paperSource.ElementStyle = BoldWhen("PaperSourceBold");
+        _grid.Columns.Add(paperSource);
         _grid.Columns.Add(Ui.Col(L.T("大小"), "SizeText", 70, right: true));
         _grid.Columns.Add(Ui.Col(L.T("文件夹"), "Folder", 1, star: true));
         var glyph = new FrameworkElementFactory(typeof(TextBlock));
@@ -209,6 +218,12 @@ public sealed class MainWindow : Window
         foreach (var r in _rows) r.Refresh();
         UpdateStatus();
     }
+
+    /// <summary>单元格文字在行的 flag 属性为 true（设置了单独覆盖）时加粗。</summary>
+    private static Style BoldWhen(string flag) => new(typeof(TextBlock))
+    {
+        Triggers = { new DataTrigger { Binding = new System.Windows.Data.Binding(flag), Value = true, Setters = { new Setter(TextBlock.FontWeightProperty, FontWeights.Bold) } } },
+    };
 
     private Button Tool(string glyph, string text, string id, Action click)
     {
@@ -363,11 +378,17 @@ public sealed class MainWindow : Window
 
     // ------------------------------------------------------------------ printing ---
 
-    private async void StartPrint()
+    /// <summary>printerProblem: the command-line printer's problem, which stops the run like an unusable chosen printer.</summary>
+    private async void StartPrint(string? printerProblem = null)
     {
         if (_cts is not null) return;
-        if (_rows.Count == 0) { MessageWindow.Error(L.T("没有可打印的文件")); return; }
-        if (PrinterCatalog.Validate(Printer) is { } bad) { MessageWindow.Error(bad); return; }
+        if ((_rows.Count == 0 ? L.T("没有可打印的文件") : printerProblem ?? PrinterCatalog.Validate(Printer)) is { } bad)
+        {
+            MessageWindow.Error(bad);
+            // With --exit a run that cannot start ends the program like bpcli's bad arguments.
+            if (_cli.Exit) Application.Current.Shutdown(2);
+            return;
+        }
 
         var rows = _rows.ToList();
         foreach (var r in rows) r.ResetStatus();
@@ -406,6 +427,8 @@ public sealed class MainWindow : Window
             Application.Current.Shutdown(result.ExitCode);
             return;
         }
+        // Closing was asked for during the run: the window closes now, without the job-done window.
+        if (_closeRequested) { Close(); return; }
         if (result.FatalError is not null) { MessageWindow.Error(result.FatalError); return; }
 
         var done = new JobDoneWindow(result, _global.RemoveSuccessfulDefault) { Owner = this };
