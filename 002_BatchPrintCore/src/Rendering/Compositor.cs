@@ -170,11 +170,6 @@ public static class Compositor
         }
     }
 
-    /// <summary>
-    /// Draws text as outlines, with its top left corner at (x, y), or inside (and cut to) the box of
-    /// the given width and height when one is given. Outlines go through the transform like lines and images
-    /// do, so text stays in step with them on every printer. Returns the bounds of what was drawn.
-    /// </summary>
     /// <summary>The size of the text's outlines, in the font's units.</summary>
     internal static SizeF Measure(string s, Font font)
     {
@@ -183,6 +178,11 @@ public static class Compositor
         return path.GetBounds().Size;
     }
 
+    /// <summary>
+    /// Draws text as outlines, with its top left corner at (x, y), or inside (and cut to) the box of
+    /// the given width and height when one is given. Outlines go through the transform like lines and images
+    /// do, so text stays in step with them on every printer. Returns the bounds of what was drawn.
+    /// </summary>
     internal static RectangleF Text(Graphics g, string s, Font font, float x, float y, float width = 0, Brush? brush = null,
         float height = 0, StringFormat? format = null)
     {
