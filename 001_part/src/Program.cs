@@ -21,6 +21,7 @@ using BatchPrint.Core.Reports;
 /// </summary>
 internal class Program
 {
+	[STAThread]
 	internal static int Main(string[] args)
 	{
 		// stdout 有管道/重定向时 .NET 默认按 ASCII 编码，说明文字会乱码，
@@ -31,7 +32,6 @@ internal class Program
 
 	// --register 和 --license 在参数解析之前处理，
 	// 其后的许可证密钥等值不会交给 CommandLine.Parse。
-	[STAThread]
 	internal static int Run(string[] args)
 	{
 		// The language is set before any message is written so that all output is localized; if
@@ -56,9 +56,10 @@ internal class Program
 		CommandLine cli;
 		try
 		{
-			cli = CommandLine.Parse(args);
-			// Help is checked only after parsing succeeds, so an invalid argument reports its
-			// error plus the usage text instead.
+			// --help is no option of Parse, so it is left out of what Parse reads. Help is checked
+			// only after parsing succeeds, so an invalid argument reports its error plus the usage
+			// text instead.
+			cli = CommandLine.Parse([.. args.Where(a => a != "--help")]);
 			if (args.Length == 0 || args.Contains("--help") || args.Contains("-h"))
 			{
 				Console.WriteLine(CommandLine.Usage);

@@ -202,13 +202,13 @@ public partial class FormMain : HandyControl.Controls.Window
     }
 
     //插入文件到预览区的最后
-    void _print_files_insert(string full_path)
+    void _print_files_insert(string full_path, int page_count = 1)
     {
         var model = new BatchPrint.Models.PrintFileItem(full_path)
         {
             FileName = Path.GetFileName(full_path),
-            TotalPage = 1,
-            PrintRange = "1-1;",
+            TotalPage = page_count,
+            PrintRange = $"1-{page_count};",
             PrintCopies = 1,
             PrintJobStatus = PRINTJOB_STATUS.READY,
             CheckInvoiceResult = CHECKINVOICERESULT.UNKNOWN,
@@ -236,15 +236,17 @@ public partial class FormMain : HandyControl.Controls.Window
             MessageBox.Show(string.Format(LanguageManager.Instance["MainWin_ErrorMsg_FileNotExist"], full_path), LanguageManager.Instance["Messagebox_Title_Information"]);
             return false;
         }
+        int pageCount = 1;
         if (Path.GetExtension(full_path).ToLower() == ".pdf")
         {
             try
             {
-                int pageCount = FormatConversion.GetInvoiceFilePageCount(full_path);
+                pageCount = FormatConversion.GetInvoiceFilePageCount(full_path);
                 if (pageCount <= 0)
                 {
                     string error_message = string.Format(LanguageManager.Instance["MainWin_ErrorMsg_FileNotInvoiceFile"], full_path);
                     MessageBox.Show(error_message, LanguageManager.Instance["Messagebox_Title_Information"]);
+                    return false;
                 }
                 else
                     ++queue_pdf_count;
@@ -252,10 +254,11 @@ public partial class FormMain : HandyControl.Controls.Window
             catch (Exception ex)
             {
                 MessageBox.Show(ex.ToString(), LanguageManager.Instance["Messagebox_Title_Information"]);
+                return false;
             }
         }
 
-        _print_files_insert(full_path);
+        _print_files_insert(full_path, pageCount);
         return true;
     }
 

@@ -299,6 +299,7 @@ namespace BatchPrint
             {
                 item.Selected = chk_SelectAll.IsChecked == true;
             }
+            txt_TotalInfo.Text = GetInvoiceSummerInfo();
         }
 
         /// <summary>
@@ -373,35 +374,48 @@ namespace BatchPrint
                 Overlay.Visibility = Visibility.Visible;
                 Thread thread = new Thread(() =>
                 {
-                    Logger.Info("开始生成打印预览页面...");
-                    PrintLayout.Instance.MakePrintPages((int step, int pageIndex) =>
+                    try
                     {
-                        Dispatcher.Invoke(() =>
+                        Logger.Info("开始生成打印预览页面...");
+                        PrintLayout.Instance.MakePrintPages((int step, int pageIndex) =>
                         {
-                            ProgressText.Text = string.Format("正在处理第 {0} 页图像数据...", pageIndex);
-                            Logger.Info(string.Format("正在处理第 {0} 页图像数据...", pageIndex));
+                            Dispatcher.Invoke(() =>
+                            {
+                                ProgressText.Text = string.Format("正在处理第 {0} 页图像数据...", pageIndex);
+                                Logger.Info(string.Format("正在处理第 {0} 页图像数据...", pageIndex));
+                            });
+                        }, (int ret) =>
+                        {
+                            Dispatcher.Invoke(() =>
+                            {
+                                Logger.Info("打印预览页面生成完成，正在生成打印任务。");
+                                ProgressText.Text = "正在生成打印任务...";
+                                try
+                                {
+                                    printing_doc_id = PrinterHelper.PrintImages(Config.PrinterName, Config.DM, Config.PrintSetting.PrintCopies, PrintLayout.Instance.PrintPages);
+                                    Logger.Info(string.Format("已生成打印任务{0}", printing_doc_id));
+                                    PrinterHelper.GetJobInfo(Config.PrinterName, printing_doc_id);
+                                    _print_status_timer.Change(3000, 3000);
+                                }
+                                catch (Exception ex)
+                                {
+                                    MessageBox.Show("打印失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                                }
+                                Overlay.Visibility = Visibility.Collapsed;
+                            });
                         });
-                    }, (int ret) =>
+                        Logger.Info("生成打印预览页面以及打印任务完成...");
+                    }
+                    catch (Exception ex)
                     {
+                        // 后台线程的异常外层 try 接不到，在这里收起遮罩并提示
                         Dispatcher.Invoke(() =>
                         {
-                            Logger.Info("打印预览页面生成完成，正在生成打印任务。");
-                            ProgressText.Text = "正在生成打印任务...";
-                            try
-                            {
-                                printing_doc_id = PrinterHelper.PrintImages(Config.PrinterName, Config.DM, Config.PrintSetting.PrintCopies, PrintLayout.Instance.PrintPages);
-                                Logger.Info(string.Format("已生成打印任务{0}", printing_doc_id));
-                                PrinterHelper.GetJobInfo(Config.PrinterName, printing_doc_id);
-                                _print_status_timer.Change(3000, 3000);
-                            }
-                            catch (Exception ex)
-                            {
-                                MessageBox.Show("打印失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
-                            }
                             Overlay.Visibility = Visibility.Collapsed;
+                            Logger.Fatal("生成打印预览页面出现异常：" + ex.Message);
+                            MessageBox.Show("生成打印预览页面出现异常：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
                         });
-                    });
-                    Logger.Info("生成打印预览页面以及打印任务完成...");
+                    }
                 });
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();

@@ -1,6 +1,7 @@
 // Issue 4: print runs through the PDF queue of the printer stand-in, estimates that match them,
 // the report CSV and cancellation; plus the page-range and sheet-planning rules they rest on.
 using System.Diagnostics;
+using System.Globalization;
 using BatchPrint.Core.Layout;
 using BatchPrint.Core.Model;
 using Xunit;
@@ -49,10 +50,15 @@ public class PrintTests
     {
         var (a, b, c) = ThreeDocs();
         string csv = Path.Combine(NewDir(), "r.csv");
-        Print(3, a, b, c, "--report", csv);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { Print(3, a, b, c, "--report", csv); }
+        finally { CultureInfo.CurrentCulture = culture; }
         var lines = File.ReadAllLines(csv);
         Assert.Equal(4, lines.Length);
         Assert.StartsWith("3,\"c.png\"", lines[3]);
+        // A comma decimal separator would split the seconds into two cells.
+        Assert.Matches(@",\d+\.\d,""""$", lines[3]);
     }
 
     [Fact]

@@ -121,10 +121,19 @@ public sealed class PrintRunner
                     Result = result,
                 };
                 job.Sheets.Add(rp);
-                job.Execute(ct);
-                if (job.OutputFile != null)
+                try
                 {
-                    result.Outputs.Add(job.OutputFile);
+                    job.Execute(ct);
+                    if (job.OutputFile != null)
+                    {
+                        result.Outputs.Add(job.OutputFile);
+                    }
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // Every document has printed by now, so a failed report is logged and the run
+                    // goes on to post-processing.
+                    Log.Write($"打印报告失败：{Friendly(ex)}");
                 }
             }
         }

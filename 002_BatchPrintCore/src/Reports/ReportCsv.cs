@@ -2,6 +2,7 @@
  * Writes two UTF-8 CSV reports: a per-document run result and a page and paper estimate with a
  * totals row. Both build the whole text in memory with CRLF line ends before writing once.
  */
+using System.Globalization;
 using System.Text;
 using BatchPrint.Core.Localization;
 using BatchPrint.Core.Printing;
@@ -21,7 +22,7 @@ public static class ReportCsv
     {
         var sb = new StringBuilder(L.T("序号,文档,路径,类型,状态,原始页数,打印面数,耗时(秒),说明") + "\r\n");
         foreach (var it in r.Items)
-            sb.Append($"{it.Index + 1},{Q(it.Name)},{Q(it.Path)},{Q(it.TypeName)},{it.StatusText},{it.SourcePages},{it.PrintedSides},{it.Elapsed.TotalSeconds:0.0},{Q(it.Error)}\r\n");
+            sb.Append($"{it.Index + 1},{Q(it.Name)},{Q(it.Path)},{Q(it.TypeName)},{it.StatusText},{it.SourcePages},{it.PrintedSides},{it.Elapsed.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture)},{Q(it.Error)}\r\n");
         // UTF8Encoding(true) writes a byte order mark ahead of the text.
         File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
     }

@@ -19,7 +19,7 @@ partial class PrintWorkflow
     public void __MakePrintImages (int index) {
         try
         {
-            if (!FileData.Files.TryGetAt(index, out var item) || item is not { CheckInvoiceResult: Data.Files.CHECKINVOICERESULT.INVALID })
+            if (!FileData.Files.TryGetAt(index, out var item) || item is { CheckInvoiceResult: Data.Files.CHECKINVOICERESULT.INVALID })
                 return;
             CacheManager.Instance.Clear();
 
@@ -32,14 +32,15 @@ partial class PrintWorkflow
             CacheView.Width = item.TotalPage * AppConfig.DesignSize.Width;
             CacheView.Height = AppConfig.DesignSize.Height;
 
-            if (page_count == 2)
+            if (full_path.EndsWith(".ofd", StringComparison.OrdinalIgnoreCase))
             {
-                __ExtractOFD(1, full_path, item, 1);
-                __ExtractOFD(2, full_path, item, 2);
+                for (int page = 1; page <= page_count; page++)
+                    __ExtractOFD(page, full_path, item, page);
             }
             else
             {
-                __ConvertPDF(1, full_path, item);
+                for (int page = 1; page <= page_count; page++)
+                    __ConvertPDF(page, full_path, item, page - 1);
             }
         }
         catch (Exception ex)

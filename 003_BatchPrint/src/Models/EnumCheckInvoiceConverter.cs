@@ -11,6 +11,7 @@ public class EnumCheckInvoiceConverter : IValueConverter
         return status switch
         {
             CHECKINVOICERESULT.EXIST => "已存在",
+            CHECKINVOICERESULT.Fail => "查验失败",
             _ => "未知",
         };
     }

@@ -18,8 +18,8 @@ public class OnValidation_PrintRange : ValidationRule
     {
         List<Regex> regexes =
         [
-            new (@"^,*?[\-,\d]*$"),
-            new(@"(?<m>\d+)-(?<n>\d+)"),
+            new (@"[^\-,\d]"),
+            new(@"(?<m>\d+)-(?<n>\d+)-"),
             new(@",{2,}"),
             new("^-"),
             new("-$"),

@@ -87,7 +87,7 @@ partial class PrintLayout : IDisposable
             if (block.Tag is PrintFileItem item)
             {
                 if (item.CheckInvoiceResult != CHECKINVOICERESULT.EXIST)
-                    ++num;
+                    num += item.TotalPage;
             }
         }
 

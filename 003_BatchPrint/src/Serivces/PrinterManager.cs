@@ -22,7 +22,10 @@ class PrinterManager
                 Config.PrintSetting.PaperSize = pticket.PageMediaSize;
             }
 
-            pticket.PageOrientation = Config.PrintSetting.LayoutOrientation;
+            if (pticket.PageOrientation is not null)
+            {
+                Config.PrintSetting.LayoutOrientation = pticket.PageOrientation.Value;
+            }
             printDialog.PrintDocument(documentToPrint.DocumentPaginator, null);
         }
     }

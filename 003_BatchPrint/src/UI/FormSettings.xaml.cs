@@ -11,10 +11,16 @@ public partial class FormSettings : Window
     public static void CreateLogZip(string sourceDir, string zipPath)
     {
         ZipLog log_zip = new(zipPath, true);
-        foreach (var file in Directory.GetFiles(sourceDir))
+        try
         {
-            log_zip.AddFile(file);
+            foreach (var file in Directory.GetFiles(sourceDir))
+            {
+                log_zip.AddFile(file);
+            }
         }
-        log_zip.Close();
+        finally
+        {
+            log_zip.Close();
+        }
     }
 }

@@ -87,7 +87,7 @@ namespace BatchPrint.Serivces
                     for (int i = 0; i < file.PrintCopies; i++)
                     {
                         int start_index = 0;
-                        int end_index = file.TotalPage;
+                        int end_index = file.TotalPage - 1;
                         string[] range_list = file.PrintRange.Split('-');
                         if (range_list.Length == 2
                             && int.TryParse(range_list[0], out start_index)
@@ -167,7 +167,7 @@ namespace BatchPrint.Serivces
                     for (int i = 0; i < file.PrintCopies; i++)
                     {
                         int start_index = 0;
-                        int end_index = file.TotalPage;
+                        int end_index = file.TotalPage - 1;
                         string[] range_list = file.PrintRange.Split('-');
                         if (range_list.Length == 2
                             && int.TryParse(range_list[0], out start_index)
@@ -220,26 +220,10 @@ namespace BatchPrint.Serivces
             {
                 if (file.Selected && file.PrintCopies > 0)
                 {
-                    // _printing_index: 表示打印内容的：总页面数，如：8页
-                    // printing_page_index: 表示要获取某个具体页对应的信息，如：第2页
-                    if (_printing_index >= printing_page_index)
-                    {
-                        if (_print_settings!.LayoutMethod == PageLayoutMethod.Average2)
-                        {
-                            if (_printing_index % 2 == 1)
-                            {
-                                _printing_index = (_printing_index + 1) / 2;
-                                return (int)_printing_index;
-                            }
-                            _printing_index = (_printing_index + 1) / 2;
-                        }
-
-                        return (int)_file_id;
-                    }
                     for (int i = 0; i < file.PrintCopies; i++)
                     {
                         int start_index = 0;
-                        int end_index = file.TotalPage;
+                        int end_index = file.TotalPage - 1;
                         string[] range_list = file.PrintRange.Split('-');
                         if (range_list.Length == 2
                             && int.TryParse(range_list[0], out start_index)
@@ -266,6 +250,13 @@ namespace BatchPrint.Serivces
                         {
                             _printing_index++;
                         }
+                    }
+                    // _printing_index: 表示打印内容的：截至当前文件的总页面数，如：8页
+                    // printing_page_index: 表示要获取某个具体页对应的信息，如：第2页；一页两张发票时，该页上半张是第 2n 张发票页
+                    uint invoice_page_index = _print_settings!.LayoutMethod == PageLayoutMethod.Average2 ? printing_page_index * 2 : printing_page_index;
+                    if (_printing_index > invoice_page_index)
+                    {
+                        return (int)_file_id;
                     }
                 }
                 _file_id++;
@@ -475,7 +466,7 @@ namespace BatchPrint.Serivces
                                 _page_image_size.Y / bitmapimage.PixelHeight);
                             double top = 0;
                             double left = (_page_image_size.X - bitmapimage.PixelWidth * scale) / 2;
-                            if (_print_settings.LayoutMethod == PageLayoutMethod.Stick_2_Top)
+                            if (_print_settings.LayoutMethod != PageLayoutMethod.Stick_2_Top)
                             {
                                 top = (_page_image_size.Y - bitmapimage.PixelHeight * scale) / 2;
                             }
@@ -524,7 +515,7 @@ namespace BatchPrint.Serivces
                                 _page_image_size.Y / bitmapimage.PixelHeight);
                             double left = 0;
                             double top = (_page_image_size.Y - bitmapimage.PixelHeight * scale) / 2;
-                            if (_print_settings.LayoutMethod == PageLayoutMethod.Stick_2_Top)
+                            if (_print_settings.LayoutMethod != PageLayoutMethod.Stick_2_Top)
                             {
                                 left = (_page_image_size.X - bitmapimage.PixelWidth * scale) / 2;
                             }

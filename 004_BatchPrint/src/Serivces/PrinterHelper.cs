@@ -62,6 +62,9 @@ namespace BatchPrint.Serivces
         public static extern bool EndDoc(IntPtr hdc);
 
         [DllImport("gdi32.dll")]
+        public static extern int AbortDoc(IntPtr hdc);
+
+        [DllImport("gdi32.dll")]
         public static extern bool StartPage(IntPtr hdc);
 
         [DllImport("gdi32.dll")]
@@ -130,7 +133,7 @@ namespace BatchPrint.Serivces
                     }
                     else
                     {
-                        Marshal.Copy(dm_origin, 0, pDevModeInput, bytesNeeded);
+                        Marshal.Copy(dm_origin, 0, pDevModeInput, Math.Min(dm_origin.Length, bytesNeeded));
                         result = PrinterHelper.DocumentProperties(
                             ownerHwnd, hPrinter, printerName,
                             pDevMode, pDevModeInput, /* Input DEVMODE */
@@ -328,6 +331,15 @@ namespace BatchPrint.Serivces
 
 
 
+                }
+                catch
+                {
+                    // 已开始的打印任务出错时取消，不留下未结束的任务
+                    if (job_id > 0)
+                    {
+                        PrinterHelper.AbortDoc(hdc);
+                    }
+                    throw;
                 }
                 finally
                 {

@@ -42,7 +42,7 @@ namespace BatchPrint.Serivces
                 var printTicket = printDialog.PrintTicket;
                 if (printTicket != null)
                 {
-                    SavePrintTicket(printTicket);
+                    SavePrintTicket(printTicket, printDialog.PrintQueue.FullName);
                     MessageBox.Show("打印设置已成功保存！");
                 }
             }
@@ -69,7 +69,7 @@ namespace BatchPrint.Serivces
                 // 检查保存的打印机是否还存在
                 // 这是一个好习惯，防止打印机被删除后程序崩溃
                 printDialog.PrintTicket = printTicket;
-                string printerName = printDialog.PrintQueue.FullName;
+                string printerName = File.Exists(PrinterNameFile) ? File.ReadAllText(PrinterNameFile) : printDialog.PrintQueue.FullName;
 
                 if (!IsPrinterAvailable(printerName))
                 {
@@ -77,17 +77,25 @@ namespace BatchPrint.Serivces
                     return;
                 }
 
+                using var server = new LocalPrintServer();
+                printDialog.PrintQueue = server.GetPrintQueue(printerName);
                 printDialog.PrintDocument(documentToPrint.DocumentPaginator, "My Print Job");
                 MessageBox.Show($"打印任务已使用'{printerName}'的保存设置发送。");
             }
         }
 
-        private void SavePrintTicket(PrintTicket printTicket)
+        /// <summary>
+        /// 与打印设置文件并列保存的打印机名，快速打印时送往同一台打印机。
+        /// </summary>
+        private string PrinterNameFile => _settingsFilePath + ".printer";
+
+        private void SavePrintTicket(PrintTicket printTicket, string printerName)
         {
             using (var stream = new FileStream(_settingsFilePath, FileMode.Create))
             {
                 printTicket.SaveTo(stream);
             }
+            File.WriteAllText(PrinterNameFile, printerName);
         }
 
         private PrintTicket LoadPrintTicket()
@@ -110,8 +118,9 @@ namespace BatchPrint.Serivces
         {
             try
             {
-                var server = new LocalPrintServer();
-                return server.GetPrintQueue(printerName) != null;
+                using var server = new LocalPrintServer();
+                using var queue = server.GetPrintQueue(printerName);
+                return queue != null;
             }
             catch
             {

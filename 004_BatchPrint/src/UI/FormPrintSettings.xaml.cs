@@ -350,40 +350,53 @@ namespace BatchPrint.UI
 
                 System.Threading.Thread thread = new System.Threading.Thread(() =>
                 {
-                    Logger.Info("开始生成打印预览页面...");
-                    PrintLayout.Instance.MakePrintPages((step, pageIndex) =>
+                    try
                     {
-                        Dispatcher.Invoke(() =>
+                        Logger.Info("开始生成打印预览页面...");
+                        PrintLayout.Instance.MakePrintPages((step, pageIndex) =>
                         {
-                            lbl_WorkStatus.Content = $"正在处理第 {pageIndex} 页...";
-                            Logger.Info($"正在处理第 {pageIndex} 页...");
-                        });
-                    }, (ret) =>
-                    {
-                        Dispatcher.Invoke(() =>
-                        {
-                            lbl_WorkStatus.Content = "预览生成完成。";
-                            Logger.Info("打印预览页面生成完成。");
-                            LoadImages();
-                            lst_InvoiceThumbnail.SelectedIndex = 0;
-                            if (_printWhenPreviewReady)
+                            Dispatcher.Invoke(() =>
                             {
-                                _printWhenPreviewReady = false;
-                                try
+                                lbl_WorkStatus.Content = $"正在处理第 {pageIndex} 页...";
+                                Logger.Info($"正在处理第 {pageIndex} 页...");
+                            });
+                        }, (ret) =>
+                        {
+                            Dispatcher.Invoke(() =>
+                            {
+                                lbl_WorkStatus.Content = "预览生成完成。";
+                                Logger.Info("打印预览页面生成完成。");
+                                LoadImages();
+                                lst_InvoiceThumbnail.SelectedIndex = 0;
+                                if (_printWhenPreviewReady)
                                 {
-                                    int job_id = PrinterHelper.PrintImages(Config.PrinterName, Config.DM, _printSettings.PrintCopies, PrintLayout.Instance.PrintPages);
-                                    lbl_WorkStatus.Content = $"已生成打印任务{job_id}";
+                                    _printWhenPreviewReady = false;
+                                    try
+                                    {
+                                        int job_id = PrinterHelper.PrintImages(Config.PrinterName, Config.DM, _printSettings.PrintCopies, PrintLayout.Instance.PrintPages);
+                                        lbl_WorkStatus.Content = $"已生成打印任务{job_id}";
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        System.Windows.MessageBox.Show("打印失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                                    }
                                 }
-                                catch (Exception ex)
-                                {
-                                    System.Windows.MessageBox.Show("打印失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
-                                }
-                            }
 
-                            Logger.Info("已创建打印文档并关联预览界面");
+                                Logger.Info("已创建打印文档并关联预览界面");
+                            });
                         });
-                    });
-                    Logger.Info("生成打印预览页面完成...");
+                        Logger.Info("生成打印预览页面完成...");
+                    }
+                    catch (Exception ex)
+                    {
+                        // 后台线程的异常外层 try 接不到，在这里提示，且不再打印
+                        Dispatcher.Invoke(() =>
+                        {
+                            Logger.Error("生成打印预览页面失败：" + ex.Message);
+                            _printWhenPreviewReady = false;
+                            System.Windows.MessageBox.Show("生成打印预览页面失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                        });
+                    }
                 });
                 thread.SetApartmentState(System.Threading.ApartmentState.STA);
                 thread.Start();
@@ -409,8 +422,8 @@ namespace BatchPrint.UI
             CreatePrintPreview();
 
             PrintDialog pd = new();
-            LocalPrintServer printServer = new LocalPrintServer();
-            PrintQueue pq = printServer.GetPrintQueue((string)cbb_PrinterList.Text);
+            using LocalPrintServer printServer = new LocalPrintServer();
+            using PrintQueue pq = printServer.GetPrintQueue((string)cbb_PrinterList.Text);
             pd.PrintQueue = pq;
             pd.PrintTicket.PageMediaSize = _printSettings.PaperSize;
             pd.PrintTicket.PageOrientation = _printSettings.LayoutOrientation;

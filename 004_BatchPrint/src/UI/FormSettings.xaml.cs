@@ -104,10 +104,11 @@ namespace BatchPrint.UI
 
                 if (dialogResult == MessageBoxResult.Yes)
                 {
-                    AutoUpdater.DownloadUpdate(args);
-
-                    Close();
-                    Application.Current.Shutdown();                   
+                    if (AutoUpdater.DownloadUpdate(args))
+                    {
+                        Close();
+                        Application.Current.Shutdown();
+                    }
                 }
             }
             else
@@ -188,6 +189,7 @@ namespace BatchPrint.UI
             CreateLogZip(logDirectory, tempPath);
 
             var result = await RPCApi.UpLogFileAsync(_PrinterSN, tempPath);
+            File.Delete(tempPath);
 
             MessageBox.Show($"通过制造编号{_PrinterSN}上传日志文件结果：\r\n{result}", "上传日志", MessageBoxButton.OK, MessageBoxImage.Information);
         }

@@ -257,6 +257,9 @@ public sealed class PropertyGrid : UserControl
         // On success the error tint is cleared and the row hint returns as the tooltip.
         tb.Background = System.Windows.Media.Brushes.Transparent;
         tb.ToolTip = row.Hint;
+        // A value equal to the stored one means nothing was edited (focus only passed through, or
+        // Enter already stored it), so row.Set and Changed do not run again.
+        if (Equals(val, row.Get())) return;
         row.Set(val);
         Done(row);
     }
@@ -282,7 +285,7 @@ public sealed class PropertyGrid : UserControl
     {
         var q = _search.Text.Trim();
         foreach (var l in _lines)
-            l.el.Visibility = q.Length == 0 || l.row.Label.Contains(q, StringComparison.OrdinalIgnoreCase) || l.group.Contains(q) ? Visibility.Visible : Visibility.Collapsed;
+            l.el.Visibility = q.Length == 0 || l.row.Label.Contains(q, StringComparison.OrdinalIgnoreCase) || l.group.Contains(q, StringComparison.OrdinalIgnoreCase) ? Visibility.Visible : Visibility.Collapsed;
         foreach (var (name, g) in _groups)
         {
             // A header hides when none of its rows pass the filter. While searching, a matching
@@ -290,7 +293,12 @@ public sealed class PropertyGrid : UserControl
             // the search is cleared.
             var any = _lines.Any(l => l.group == name && l.el.Visibility == Visibility.Visible);
             g.header.Visibility = any ? Visibility.Visible : Visibility.Collapsed;
-            if (q.Length > 0 && any) g.body.Visibility = Visibility.Visible;
+            if (q.Length > 0 && any)
+            {
+                g.body.Visibility = Visibility.Visible;
+                // The header's first child is its arrow, which shows the open glyph as a click does.
+                ((TextBlock)((StackPanel)g.header.Child).Children[0]).Text = "◢";
+            }
         }
     }
 }
