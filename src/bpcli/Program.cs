@@ -66,7 +66,7 @@ internal class Program
 				return 2;
 			}
 		}
-		catch (System.ArgumentException e)
+		catch (ArgumentException e)
 		{
 			Console.Error.WriteLine(L.T("参数错误：") + e.Message);
 			Console.Error.WriteLine(CommandLine.Usage);
@@ -106,8 +106,8 @@ internal class Program
 				return 2;
 			}
 
-			string? vp = PrinterCatalog.Validate(cli.Printer);
-			if (vp is not null) { Console.Error.WriteLine(L.T("参数错误：") + vp); return 2; }
+			string? printerProblem = PrinterCatalog.Validate(cli.Printer);
+			if (printerProblem is not null) { Console.Error.WriteLine(L.T("参数错误：") + printerProblem); return 2; }
 
 			var runner = new PrintRunner();
 			runner.Progress += (n, total, name) => Console.Error.WriteLine($"[{n}/{total}] {name}");
@@ -116,7 +116,7 @@ internal class Program
 			// Cancelling the event keeps the process alive, so the runner stops through the token
 			// and the summary is still written.
 			Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
-			var result = runner.Run(items, cli.Printer!, settings, cts.Token);
+			var result = runner.Run(items, cli.Printer, settings, cts.Token);
 
 			if (cli.ReportCsv is not null) ReportCsv.Write(cli.ReportCsv, result);
 
