@@ -47,7 +47,7 @@ public sealed class PdfPageSource : IPageSource
                 uint err = Pdfium.FPDF_GetLastError();
                 Free();
                 throw err == Pdfium.FPDF_ERR_PASSWORD
-                    ? new PrintException(L.T(password == null ? L.T("PDF 需要密码，请在“单独设置”中填写密码") : L.T("PDF 密码错误")))
+                    ? new PrintException(password == null ? L.T("PDF 需要密码，请在“单独设置”中填写密码") : L.T("PDF 密码错误"))
                     : new PrintException(L.F("无法打开 PDF（文件可能已损坏，错误码 {0}）", err));
             }
             PageCount = Pdfium.FPDF_GetPageCount(_doc);

@@ -79,7 +79,7 @@ public static class SheetPlanner
     /// <summary>
     /// N 合 1 的网格：列数、行数，以及纸张是否横放（按纵向页面）。2 和 6 格横放。
     /// </summary>
-    public static (int, int, bool) Grid(int n) => n switch
+    public static (int Cols, int Rows, bool Landscape) Grid(int n) => n switch
     {
         2 => (2, 1, true),
         4 => (2, 2, false),

@@ -113,14 +113,14 @@ public sealed class PrintRunner
             // here, and it is also skipped once cancelled.
             if (global.ReportPage && !global.SingleJob && !ct.IsCancellationRequested)
             {
-                var rp = new Sheet { Kind = SheetKind.Report };
+                var reportSheet = new Sheet { Kind = SheetKind.Report };
                 // Index items.Count + 1 numbers the report after the last document for the name
                 // macros; Rep stays default, so no pass suffix is added.
                 var job = new Job(this, printer, global, L.T("打印报告"), toFile ? OutputPath(global, printer, new MacroContext { DisplayName = L.T("打印报告") + ".pdf", Index = items.Count + 1 }) : null)
                 {
                     Result = result,
                 };
-                job.Sheets.Add(rp);
+                job.Sheets.Add(reportSheet);
                 try
                 {
                     job.Execute(ct);
@@ -481,7 +481,7 @@ public sealed class PrintRunner
             doc.PrinterSettings.PrinterName = _printer;
             if (!doc.PrinterSettings.IsValid)
             {
-                throw new PrintException(L.T("打印机无效：") + _printer, null);
+                throw new PrintException(L.T("打印机无效：") + _printer);
             }
             // Long job names are cut to 120 characters.
             doc.DocumentName = Name.Length > 120 ? Name[..120] : Name;
@@ -590,10 +590,10 @@ public sealed class PrintRunner
             PaperSize? want = null;
             if (sheet.Kind == SheetKind.Content && Sources.TryGetValue(sheet.Doc, out var src))
             {
-                var ol = src.GetPageSize(sheet.Pages[0].Page);
+                var pageSize = src.GetPageSize(sheet.Pages[0].Page);
                 // A 1% tolerance keeps near-square pages portrait: 600x595 stays portrait (600 is
                 // not above 600.95), while 612x595 is landscape.
-                bool pageLand = ol.Width > ol.Height * 1.01f;
+                bool pageLand = pageSize.Width > pageSize.Height * 1.01f;
                 if (sheet.PagesPerSheet <= 1)
                 {
                     wantLandscape = pageLand;
@@ -602,7 +602,7 @@ public sealed class PrintRunner
                 {
                     // E.g. a landscape grid holding landscape pages gives true ^ true = false, a
                     // portrait sheet.
-                    wantLandscape = SheetPlanner.Grid(sheet.PagesPerSheet).Item3 ^ pageLand;   // 多合一：网格的横竖与页面横竖异或
+                    wantLandscape = SheetPlanner.Grid(sheet.PagesPerSheet).Landscape ^ pageLand;   // 多合一：网格的横竖与页面横竖异或
                 }
                 if (s.Orientation == OrientationMode.Portrait)
                 {
@@ -616,7 +616,7 @@ public sealed class PrintRunner
                 // hundredths of an inch, so 595x842 becomes about 826x1169.
                 if (s.PaperSize == PaperSizeKind.AsDocument && sheet.PagesPerSheet <= 1)
                 {
-                    want = MatchPaper(papers, ol.Width * 100f / 72f, ol.Height * 100f / 72f);
+                    want = MatchPaper(papers, pageSize.Width * 100f / 72f, pageSize.Height * 100f / 72f);
                 }
             }
             // A fixed size wins over any auto match; if the printer lacks that kind, want becomes
@@ -651,7 +651,7 @@ public sealed class PrintRunner
             }
             // @auto picks the first automatic-feed or form-source tray, and a named tray must
             // match SourceName exactly; with no match, or an empty value, the default tray stays.
-            if (s.PaperSource == "@auto")
+            if (s.PaperSource == PaperSources.Auto)
             {
                 var auto = sources.FirstOrDefault(x => x.Kind is Drawing.Printing.PaperSourceKind.AutomaticFeed or Drawing.Printing.PaperSourceKind.FormSource);
                 if (auto != null)
@@ -690,16 +690,16 @@ public sealed class PrintRunner
             switch (sheet.Kind)
             {
                 case SheetKind.Content:
-                    // Each placed page gets its own macro context from DataSource.
+                    // Each placed page gets its own macro context from MacroContextOf.
                     Compositor.DrawContentSheet(g, area, sheet, d => Sources[d], SettingsOf(sheet.Doc),
-                        p => DataSource(p.Doc, p.Page));
+                        p => MacroContextOf(p.Doc, p.Page));
                     break;
                 case SheetKind.Cover:
                     // The cover shows the document's type name and page count, using 0 when its
                     // source isn't open.
                     var it = Items[sheet.Doc];
-                    Compositor.DrawCover(g, area, _global.CoverTemplate, DataSource(sheet.Doc, 0),
-                        FormatRegistry.Get(it.Path)?.TypeName ?? "", Sources.TryGetValue(sheet.Doc, out var vs) ? vs.PageCount : 0);
+                    Compositor.DrawCover(g, area, _global.CoverTemplate, MacroContextOf(sheet.Doc, 0),
+                        FormatRegistry.Get(it.Path)?.TypeName ?? "", Sources.TryGetValue(sheet.Doc, out var coverSource) ? coverSource.PageCount : 0);
                     break;
                 case SheetKind.Report:
                     // Lists every result that has left Pending; Processing counts as success
@@ -722,7 +722,7 @@ public sealed class PrintRunner
         /// <summary>
         /// Index and Page are 1-based; a doc index outside the list gives empty names.
         /// </summary>
-        MacroContext DataSource(int doc, int page)
+        MacroContext MacroContextOf(int doc, int page)
         {
             var it = doc >= 0 && doc < Items.Count ? Items[doc] : null;
             return new MacroContext
