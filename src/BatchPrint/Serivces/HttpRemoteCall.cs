@@ -54,14 +54,12 @@ namespace BatchPrint.Serivces
         {
             try
             {
-                using var tcs = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10));
-                var response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, tcs.Token);
+                using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10));
+                var response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
 
                 response.EnsureSuccessStatusCode();
 
-                var content = await response.Content.ReadAsStringAsync(cancellationToken);
-
-                return content;
+                return await response.Content.ReadAsStringAsync(cancellationToken);
             }
             catch (TaskCanceledException ex)
             {
@@ -88,8 +86,8 @@ namespace BatchPrint.Serivces
         {
             try
             {
-                using var tcs = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10));
-                var response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, tcs.Token);
+                using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10));
+                var response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
                 response.EnsureSuccessStatusCode();
                 var content = await response.Content.ReadAsStringAsync(cancellationToken);
 
@@ -100,8 +98,7 @@ namespace BatchPrint.Serivces
                     DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, // 忽略空值
                     NumberHandling = JsonNumberHandling.AllowReadingFromString // 允许从字符串读取数字
                 };
-                var result = JsonSerializer.Deserialize<T>(content, options);
-                return result!;
+                return JsonSerializer.Deserialize<T>(content, options)!;
             }
             catch (TaskCanceledException ex)
             {
@@ -130,10 +127,9 @@ namespace BatchPrint.Serivces
         {
             try
             {
-                var request_json = JsonSerializer.Serialize(data);
-                var content = new StringContent(request_json, Encoding.UTF8, "application/json");
-                using var tcs = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10));
-                var response = await _httpClient.PostAsync(url, content, tcs.Token);
+                var content = new StringContent(JsonSerializer.Serialize(data), Encoding.UTF8, "application/json");
+                using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10));
+                var response = await _httpClient.PostAsync(url, content, timeout.Token);
                 response.EnsureSuccessStatusCode();
 
                 var response_json = await response.Content.ReadAsStringAsync(cancellationToken);
@@ -145,8 +141,7 @@ namespace BatchPrint.Serivces
                     DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, // 忽略空值
                     NumberHandling = JsonNumberHandling.AllowReadingFromString // 允许从字符串读取数字
                 };
-                var result = JsonSerializer.Deserialize<TResponse>(response_json, options);
-                return result;
+                return JsonSerializer.Deserialize<TResponse>(response_json, options);
             }
             catch (TaskCanceledException ex)
             {
@@ -175,8 +170,8 @@ namespace BatchPrint.Serivces
             try
             {
                 var content = new StringContent(JsonSerializer.Serialize(data), Encoding.UTF8, "application/json");
-                using var tcs = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10));
-                var response = await _httpClient.PostAsync(url, content, tcs.Token);
+                using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10));
+                var response = await _httpClient.PostAsync(url, content, timeout.Token);
                 response.EnsureSuccessStatusCode();
             }
             catch (TaskCanceledException ex)
