@@ -68,7 +68,7 @@ namespace BatchPrint
             lst_PrintFile.ItemsSource = _print_files;
             _PrinterSN_list = RPCApi.GetAvailablePrinterList();
             cbb_CloudPrinterSN.ItemsSource = _PrinterSN_list;
-            txt_TotalInfo.Text = GetInvoiceSummerInfo();
+            txt_TotalInfo.Text = GetInvoiceSummaryInfo();
             FormatConversion._init();
             _print_status_timer = new System.Threading.Timer(OnPrintingStatusCheck, null, Timeout.Infinite, Timeout.Infinite);
 
@@ -165,7 +165,7 @@ namespace BatchPrint
                 _print_files.Remove(item);
                 lst_PrintFile.ItemsSource = null;
                 lst_PrintFile.ItemsSource = _print_files;
-                txt_TotalInfo.Text = GetInvoiceSummerInfo();
+                txt_TotalInfo.Text = GetInvoiceSummaryInfo();
             }
             lbl_ClearAllFile.Inlines.Clear();
             lbl_ClearAllFile.Inlines.Add("清除" + (_print_files.Count > 0 ? string.Format(" （{0}）", _print_files.Count) : ""));
@@ -185,7 +185,7 @@ namespace BatchPrint
                 _print_files.Clear();
                 lst_PrintFile.ItemsSource = null;
                 lst_PrintFile.ItemsSource = _print_files;
-                txt_TotalInfo.Text = GetInvoiceSummerInfo();
+                txt_TotalInfo.Text = GetInvoiceSummaryInfo();
             }
             lbl_ClearAllFile.Inlines.Clear();
             lbl_ClearAllFile.Inlines.Add("清除" + (_print_files.Count > 0 ? string.Format(" （{0}）", _print_files.Count) : ""));
@@ -282,10 +282,10 @@ namespace BatchPrint
             item.TotalPage = pages;
             item.PrintRange = string.Format("1-{0}", pages);
             lst_PrintFile.ItemsSource = null;
-            item.Index = _print_files.Count();
+            item.Index = _print_files.Count;
             _print_files.Add(item);
             lst_PrintFile.ItemsSource = _print_files;
-            txt_TotalInfo.Text = GetInvoiceSummerInfo();
+            txt_TotalInfo.Text = GetInvoiceSummaryInfo();
             lbl_ClearAllFile.Inlines.Clear();
             lbl_ClearAllFile.Inlines.Add("清除" + (_print_files.Count > 0 ? string.Format(" （{0}）", _print_files.Count) : ""));
         }
@@ -299,14 +299,14 @@ namespace BatchPrint
             {
                 item.Selected = chk_SelectAll.IsChecked == true;
             }
-            txt_TotalInfo.Text = GetInvoiceSummerInfo();
+            txt_TotalInfo.Text = GetInvoiceSummaryInfo();
         }
 
         /// <summary>
         /// 获取已选择文件的汇总信息
         /// </summary>
         /// <returns></returns>
-        private string GetInvoiceSummerInfo()
+        private string GetInvoiceSummaryInfo()
         {
             int fileCount = 0;
             int pageCount = 0;
@@ -434,14 +434,14 @@ namespace BatchPrint
         /// <param name="state"></param>
         private void OnPrintingStatusCheck(object state)
         {
-            (int, int, int) info = PrinterHelper.GetJobInfo(Config.PrinterName, printing_doc_id);
-            if (info.Item1 == 1)
+            var info = PrinterHelper.GetJobInfo(Config.PrinterName, printing_doc_id);
+            if (info.Queried == 1)
             {
                 Dispatcher.Invoke(() =>
                 {
                     int index = 0;
-                    int invoiceIndex = PrintLayout.Instance.GetInvoiceIndex((uint)(info.Item3 - 1));
-                    string progress = string.Format("{0}当前打印进度：{1}/{2}，", printing_doc_id, info.Item3, info.Item2) + string.Format("发票文件：{0}", invoiceIndex);
+                    int invoiceIndex = PrintLayout.Instance.GetInvoiceIndex((uint)(info.PagesPrinted - 1));
+                    string progress = string.Format("{0}当前打印进度：{1}/{2}，", printing_doc_id, info.PagesPrinted, info.TotalPages) + string.Format("发票文件：{0}", invoiceIndex);
                     txt_TotalInfo.Text = progress;
                     Logger.Info(progress);
                     foreach (PrintFileItem item in _print_files)

@@ -98,10 +98,7 @@ namespace BatchPrint.Base
                 var assembly = System.Reflection.Assembly.GetEntryAssembly();
                 if (assembly != null)
                 {
-                    string version = assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
-                    Version tmpAppVersion = assembly.GetName().Version;
-                    string fileVersion = assembly.GetCustomAttribute<System.Reflection.AssemblyFileVersionAttribute>()?.Version;
-                    return tmpAppVersion.ToString();
+                    return assembly.GetName().Version.ToString();
                 }
                 else
                 {
@@ -122,9 +119,9 @@ namespace BatchPrint.Base
         /// <returns></returns>
         public static string GetSign(string time_stamp)
         {
-            IntPtr MethodPtr = NativeGetSign(time_stamp);
-            var ret = Marshal.PtrToStringUTF8(MethodPtr);
-            FreeString(MethodPtr);
+            IntPtr signPtr = NativeGetSign(time_stamp);
+            var ret = Marshal.PtrToStringUTF8(signPtr);
+            FreeString(signPtr);
             return ret;
         }
 

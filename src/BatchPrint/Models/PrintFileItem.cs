@@ -23,8 +23,6 @@ namespace BatchPrint.Models
         private const int MAX_FILENAME_LENGTH = 25;
 
         private string _FullPath;
-        private int _StartPage;
-        private int _EndPage;
         private string _FileName;
         private string _PrintRange;
         private bool _IsSelected;

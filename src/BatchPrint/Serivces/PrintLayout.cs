@@ -75,8 +75,7 @@ namespace BatchPrint.Serivces
                 throw new InvalidOperationException("打印设置未初始化。");
             }
             _print_settings = printSettings;
-            int _file_id = 0;
-            int _total_pages = 0;
+            int total_pages = 0;
             _print_files.Clear();
             _invoice_pages.Clear();
             foreach (var file in print_files)
@@ -112,23 +111,21 @@ namespace BatchPrint.Serivces
                         }
                         for (int j = start_index; j <= end_index; j++)
                         {
-                            var result = file.CheckInvoiceResult;
-                            _total_pages++;
+                            total_pages++;
                             _invoice_pages.Add(new InvoicePageInfo
                             {
                                 CheckInvoiceResult = file.CheckInvoiceResult,
-                                PageFile = string.Format($"{Config.InvoicePageFilePath}/{file.ID}/{j}.png"),
+                                PageFile = $"{Config.InvoicePageFilePath}/{file.ID}/{j}.png",
                             });
                         }
                     }
                 }
-                _file_id++;
             }
-            this._total_pages = _total_pages;
+            _total_pages = total_pages;
             _print_pages.Clear();
             if (_print_settings.LayoutMethod == PageLayoutMethod.Average2)
             {
-                this._total_pages = (int)Math.Ceiling(this._total_pages / 2.0);
+                _total_pages = (int)Math.Ceiling(_total_pages / 2.0);
             }
             _printable_size.X = point.X;
             _printable_size.Y = point.Y;
@@ -145,24 +142,24 @@ namespace BatchPrint.Serivces
         /// <returns>打印时的页码，找不到返回-1</returns>
         public int GetPrintPageIndex(uint invoice_index)
         {
-            uint _file_id = 0;
-            uint _printing_index = 0;
+            uint file_id = 0;
+            uint printing_index = 0;
             foreach (var file in _print_files)
             {
                 if (file.Selected && file.PrintCopies > 0)
                 {
-                    if (_file_id == invoice_index)
+                    if (file_id == invoice_index)
                     {
                         if (_print_settings!.LayoutMethod == PageLayoutMethod.Average2)
                         {
-                            if (_printing_index % 2 == 1)
+                            if (printing_index % 2 == 1)
                             {
-                                _printing_index = (_printing_index + 1) / 2;
-                                return (int)_printing_index;
+                                printing_index = (printing_index + 1) / 2;
+                                return (int)printing_index;
                             }
-                            _printing_index = (_printing_index + 1) / 2;
+                            printing_index = (printing_index + 1) / 2;
                         }
-                        return (int)(++_printing_index);
+                        return (int)(++printing_index);
                     }
                     for (int i = 0; i < file.PrintCopies; i++)
                     {
@@ -192,18 +189,18 @@ namespace BatchPrint.Serivces
                         }
                         for (int j = start_index; j <= end_index; j++)
                         {
-                            _printing_index++;
+                            printing_index++;
                         }
                     }
                 }
                 else
                 {
-                    if (_file_id == invoice_index)
+                    if (file_id == invoice_index)
                     {
                         return -1;
                     }
                 }
-                _file_id++;
+                file_id++;
             }
             return -1;
         }
@@ -214,8 +211,8 @@ namespace BatchPrint.Serivces
         /// <param name="printing_page_index">待打印结果文件的页码</param>
         public int GetInvoiceIndex(uint printing_page_index)
         {
-            uint _file_id = 0;
-            uint _printing_index = 0;
+            uint file_id = 0;
+            uint printing_index = 0;
             foreach (var file in _print_files)
             {
                 if (file.Selected && file.PrintCopies > 0)
@@ -248,20 +245,20 @@ namespace BatchPrint.Serivces
                         }
                         for (int j = start_index; j <= end_index; j++)
                         {
-                            _printing_index++;
+                            printing_index++;
                         }
                     }
-                    // _printing_index: 表示打印内容的：截至当前文件的总页面数，如：8页
+                    // printing_index: 表示打印内容的：截至当前文件的总页面数，如：8页
                     // printing_page_index: 表示要获取某个具体页对应的信息，如：第2页；一页两张发票时，该页上半张是第 2n 张发票页
                     uint invoice_page_index = _print_settings!.LayoutMethod == PageLayoutMethod.Average2 ? printing_page_index * 2 : printing_page_index;
-                    if (_printing_index > invoice_page_index)
+                    if (printing_index > invoice_page_index)
                     {
-                        return (int)_file_id;
+                        return (int)file_id;
                     }
                 }
-                _file_id++;
+                file_id++;
             }
-            return (int)_file_id;
+            return (int)file_id;
         }
 
         #endregion 页码查找
@@ -456,7 +453,6 @@ namespace BatchPrint.Serivces
                                 {
                                     drawingContext.DrawLine(new Pen(Brushes.Black, Config.ImageDPI / 96.0), new Point(0, _page_image_size.Y / 2), new Point(_page_image_size.X, _page_image_size.Y / 2));
                                 }
-                                bitmapimage2 = null;
                             }
                         }
                         else if (_print_settings.LayoutOrientation == PageOrientation.Portrait)
@@ -505,7 +501,6 @@ namespace BatchPrint.Serivces
                                 {
                                     drawingContext.DrawLine(new Pen(Brushes.Black, Config.ImageDPI / 96.0), new Point(_page_image_size.X / 2, 0), new Point(_page_image_size.X / 2, _page_image_size.Y));
                                 }
-                                bitmapimage2 = null;
                             }
                         }
                         else if (_print_settings.LayoutOrientation == PageOrientation.Landscape)
@@ -525,12 +520,11 @@ namespace BatchPrint.Serivces
                                 _DrawStamp(visual, drawingContext, stamp_text[0], stamp_file[0], bitmapimage.PixelWidth * scale + left - Config.ImageDPI * StampRightOffsetMultiplier, top + stamp_offset);
                             }
                         }
-                        bitmapimage = null!;
                     }
                     lock (fileLock)
                     {
                         Logger.Debug($"正在保存第 {page + 1} 页的预览图片，共 {_total_pages} 页。");
-                        System.Windows.Media.Imaging.RenderTargetBitmap render_target = new System.Windows.Media.Imaging.RenderTargetBitmap((int)_page_image_size.X, (int)_page_image_size.Y, 96, 96, PixelFormats.Pbgra32);
+                        RenderTargetBitmap render_target = new RenderTargetBitmap((int)_page_image_size.X, (int)_page_image_size.Y, 96, 96, PixelFormats.Pbgra32);
                         render_target.Render(visual);
                         PngBitmapEncoder encoder = new PngBitmapEncoder();
                         encoder.Frames.Add(BitmapFrame.Create(render_target));

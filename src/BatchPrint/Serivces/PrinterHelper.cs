@@ -128,7 +128,7 @@ namespace BatchPrint.Serivces
                     {
                         result = PrinterHelper.DocumentProperties(
                             ownerHwnd, hPrinter, printerName,
-                            pDevMode, IntPtr.Zero, 2/* DM_OUT_BUFFER */);
+                            pDevMode, IntPtr.Zero, DM_OUT_BUFFER);
                        
                     }
                     else
@@ -195,7 +195,7 @@ namespace BatchPrint.Serivces
             if (paper_size >= 0)
             {
                 // 要求修改纸张大小参数
-                devMode.dmPaperSize = paper_size == 0 ? (short)9 : (short)11; // 9=A4(DMPAPER_A4), 11=A5(DMPAPER_A5)
+                devMode.dmPaperSize = paper_size == 0 ? (short)DMPAPER_A4 : (short)11; // 11=A5(DMPAPER_A5)
                 devMode.dmFields |= 2;// DM_PAPERSIZE;
             }
             if (paper_orientation >= 0)
@@ -296,20 +296,14 @@ namespace BatchPrint.Serivces
                                 IntPtr pMemoryDC = PrinterHelper.CreateCompatibleDC(hdc);
                                 IntPtr pOldMemoryBmp = PrinterHelper.SelectObject(pMemoryDC, hbitmap);
 
-                                // 获取打印机物理分辨率和打印页面的物理分辨率
+                                // 获取打印页面的可打印宽度
                                 const int HORZRES = 8;   // 可打印宽度(像素)
-                                const int VERTRES = 10;  // 可打印高度(像素)
-                                int dpi_horz = GetDeviceCaps(hdc, 88); // LOGPIXELSX - 水平分辨率(DPI)
-                                int dpi_vert = GetDeviceCaps(hdc, 90); // LOGPIXELSY - 垂直分辨率(DPI)
                                 int paperWidthPx = GetDeviceCaps(hdc, HORZRES);
-                                int paperHeightPx = GetDeviceCaps(hdc, VERTRES);
                                 // 原始图片尺寸（像素）
                                 int imgWidthPx = bitmap.Width;
                                 int imgHeightPx = bitmap.Height;
-                                int imgWidthPhysical = imgWidthPx * dpi_horz / Config.ImageDPI;
-                                int imgHeightPhysical = imgHeightPx * dpi_vert / Config.ImageDPI;
-                                imgWidthPhysical = paperWidthPx;//图片宽度使用纸张宽度
-                                imgHeightPhysical = imgHeightPx * paperWidthPx / imgWidthPx;//图片高度等比例缩放
+                                int imgWidthPhysical = paperWidthPx;//图片宽度使用纸张宽度
+                                int imgHeightPhysical = imgHeightPx * paperWidthPx / imgWidthPx;//图片高度等比例缩放
                                 // 绘制到页面
                                 PrinterHelper.StretchBlt(hdc, 0, 0, imgWidthPhysical, imgHeightPhysical,
                                     pMemoryDC, 0, 0, imgWidthPx, imgHeightPx, SRCCOPY);
@@ -355,7 +349,7 @@ namespace BatchPrint.Serivces
             return job_id;
         }
 
-        public static (int,int,int) GetJobInfo(string printer_name,int job_id)
+        public static (int Queried, int TotalPages, int PagesPrinted) GetJobInfo(string printer_name,int job_id)
         {
             int queried = 0;
             int totalPages = 0;
@@ -378,7 +372,6 @@ namespace BatchPrint.Serivces
 
                         if (jid == job_id)
                         {
-                            string? status = job["Status"]?.ToString();// e.g. "Printing", "Paused", "Error"
                             pagesPrinted = Convert.ToInt32(job["PagesPrinted"]?.ToString() ?? "0");
 
                             totalPages = Convert.ToInt32(job["TotalPages"]?.ToString() ?? "0")+ pagesPrinted;

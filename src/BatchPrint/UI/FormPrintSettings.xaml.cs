@@ -51,7 +51,7 @@ namespace BatchPrint.UI
 
             lst_InvoiceThumbnail.ItemsSource = _print_files;
 
-            if (_print_files.Count() > 0) lst_InvoiceThumbnail.SelectedIndex = 0;
+            if (_print_files.Count > 0) lst_InvoiceThumbnail.SelectedIndex = 0;
 
             lbl_InvoiceSummary.Text = $"共{count}张票据，合计：￥{totalValue}";
 
@@ -134,7 +134,7 @@ namespace BatchPrint.UI
 
                 if (tb != null)
                 {
-                    ((ToolBar)child).Visibility = Visibility.Collapsed;
+                    tb.Visibility = Visibility.Collapsed;
                 }
                 else
                 {
@@ -205,33 +205,31 @@ namespace BatchPrint.UI
         private void ButtonOpenPrintDriverProperty_OnClick(object sender, RoutedEventArgs e)
         {
             Logger.Info("即将打开打印机属性对话框，获取用户设置。");
-            var handler = new WindowInteropHelper(this).Handle;
+            var hwnd = new WindowInteropHelper(this).Handle;
             int pageType = cbb_PaperName.SelectedIndex;
-            int orientation;
+            int orientation = (btn_PaperDir_P.IsChecked ?? true) ? 0 : 1;
 
-            orientation = (btn_PaperDir_P.IsChecked ?? true) ? 0 : 1;
-
-            byte[] _dm = new byte[] { };
+            byte[] dm = new byte[] { };
 
             if (Config.DM != null && cbb_PrinterList.Text == Config.PrinterName)
-                _dm = Config.DM;
-            _dm = PrinterHelper.GetPrinterDM(cbb_PrinterList.Text, _dm, pageType, orientation, handler, true);
+                dm = Config.DM;
+            dm = PrinterHelper.GetPrinterDM(cbb_PrinterList.Text, dm, pageType, orientation, hwnd, true);
 
-            if (_dm != null)
+            if (dm != null)
             {
                 // 判断纸张类型
-                var (paperName, paperCode, orientName, orient) = PrinterHelper.ParseDevMode(_dm);
+                var (paperName, paperCode, orientName, orient) = PrinterHelper.ParseDevMode(dm);
 
                 if (paperCode != 9 && paperCode != 11)
                 {
                     Logger.Warn($"用户选择了非标准纸张，当前代码：{paperCode}，名称：{paperName}，改回默认纸张A4。");
                     // 改回默认A4
-                    _dm = PrinterHelper.GetPrinterDM(cbb_PrinterList.Text, _dm, 0, orient == 1 ? 0 : 1, handler, false);
-                    (paperName, paperCode, orientName, orient) = PrinterHelper.ParseDevMode(_dm);
+                    dm = PrinterHelper.GetPrinterDM(cbb_PrinterList.Text, dm, 0, orient == 1 ? 0 : 1, hwnd, false);
+                    (paperName, paperCode, orientName, orient) = PrinterHelper.ParseDevMode(dm);
                 }
 
                 Config.PrinterName = cbb_PrinterList.Text;
-                Config.DM = _dm;
+                Config.DM = dm;
 
                 cbb_PaperName.SelectedIndex = paperCode == 9 ? 0 : (paperCode == 11 ? 1 : 0);
                 btn_PaperDir_P.IsChecked = orient == 1;
@@ -269,17 +267,17 @@ namespace BatchPrint.UI
             {
                 Config.PrintSetting = _printSettings;
 
-                var handler = new WindowInteropHelper(this).Handle;
+                var hwnd = new WindowInteropHelper(this).Handle;
                 int pageType = cbb_PaperName.SelectedIndex;
                 int orientation = (btn_PaperDir_P.IsChecked ?? true) ? 0 : 1;
 
-                byte[] _dm = new byte[] { };
+                byte[] dm = new byte[] { };
 
                 if (Config.DM != null && cbb_PrinterList.Text == Config.PrinterName)
-                    _dm = Config.DM;
+                    dm = Config.DM;
 
                 Config.PrinterName = cbb_PrinterList.Text;
-                Config.DM = PrinterHelper.GetPrinterDM(cbb_PrinterList.Text, _dm, pageType, orientation, handler, false);
+                Config.DM = PrinterHelper.GetPrinterDM(cbb_PrinterList.Text, dm, pageType, orientation, hwnd, false);
 
                 Logger.Info($"已获取打印机 {Config.PrinterName} 的设置。");
             }
@@ -300,8 +298,8 @@ namespace BatchPrint.UI
                 pd.PrintTicket.PageOrientation = _printSettings.LayoutOrientation;
                 pd.PrintTicket.PageMediaSize = _printSettings.PaperSize;
 
-                double w = _printSettings.PaperSize.Width != null ? (double)_printSettings.PaperSize.Width : pd.PrintableAreaWidth;
-                double h = _printSettings.PaperSize.Height != null ? (double)_printSettings.PaperSize.Height : pd.PrintableAreaHeight;
+                double w = _printSettings.PaperSize.Width ?? pd.PrintableAreaWidth;
+                double h = _printSettings.PaperSize.Height ?? pd.PrintableAreaHeight;
 
                 if (w <= 500 || h <= 500)
                 {
@@ -333,7 +331,7 @@ namespace BatchPrint.UI
                         h = 793;
                     }
 
-                    pd.PrintTicket.PageMediaSize = new PageMediaSize((PageMediaSizeName)_printSettings.PaperSize.PageMediaSizeName, (double)w, (double)h);
+                    pd.PrintTicket.PageMediaSize = new PageMediaSize((PageMediaSizeName)_printSettings.PaperSize.PageMediaSizeName, w, h);
                 }
 
                 if (w <= 500 || h <= 500)
@@ -346,7 +344,7 @@ namespace BatchPrint.UI
 
                 Trace.Assert(w > 500 && h > 500, "打印页面宽高太小，请检查打印机驱动的纸张设置。");
 
-                PrintLayout.Instance.SetPrintDocumentAndSettings(_print_files, _printSettings, new Point((double)w, (double)h));
+                PrintLayout.Instance.SetPrintDocumentAndSettings(_print_files, _printSettings, new Point(w, h));
 
                 System.Threading.Thread thread = new System.Threading.Thread(() =>
                 {
@@ -423,7 +421,7 @@ namespace BatchPrint.UI
 
             PrintDialog pd = new();
             using LocalPrintServer printServer = new LocalPrintServer();
-            using PrintQueue pq = printServer.GetPrintQueue((string)cbb_PrinterList.Text);
+            using PrintQueue pq = printServer.GetPrintQueue(cbb_PrinterList.Text);
             pd.PrintQueue = pq;
             pd.PrintTicket.PageMediaSize = _printSettings.PaperSize;
             pd.PrintTicket.PageOrientation = _printSettings.LayoutOrientation;
@@ -445,7 +443,7 @@ namespace BatchPrint.UI
                 _imagePaths.Add(path);
             }
 
-            List<BitmapImage> paths = new List<BitmapImage>();
+            List<BitmapImage> images = new List<BitmapImage>();
 
             foreach (var path in _imagePaths)
             {
@@ -465,7 +463,7 @@ namespace BatchPrint.UI
                         bimg.EndInit();
                         bimg.Freeze(); // 使其可在其他线程使用
                     }
-                    paths.Add(bimg);
+                    images.Add(bimg);
                 }
                 catch (Exception ex)
                 {
@@ -473,12 +471,12 @@ namespace BatchPrint.UI
                 }
             }
 
-            lst_InvoiceThumbnail.ItemsSource = paths;
+            lst_InvoiceThumbnail.ItemsSource = images;
         }
 
         private void ThumbnailList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (lst_InvoiceThumbnail.SelectedIndex >= 0 && _imagePaths.Count() > lst_InvoiceThumbnail.SelectedIndex)
+            if (lst_InvoiceThumbnail.SelectedIndex >= 0 && _imagePaths.Count > lst_InvoiceThumbnail.SelectedIndex)
             {
                 var imgPath = _imagePaths[lst_InvoiceThumbnail.SelectedIndex];
                 txtBox_PageIndex.Text = $"{lst_InvoiceThumbnail.SelectedIndex + 1}/{_imagePaths.Count}";

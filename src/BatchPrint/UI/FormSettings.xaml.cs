@@ -49,7 +49,7 @@ namespace BatchPrint.UI
             AutoUpdater.TopMost = true;//FORM窗口是否置于顶层
 
             AutoUpdater.CheckForUpdateEvent += AutoUpdaterOnCheckForUpdateEvent;
-            AutoUpdater.ParseUpdateInfoEvent += AutoUpdateOnParseUpdateInfoEvent; ;
+            AutoUpdater.ParseUpdateInfoEvent += AutoUpdateOnParseUpdateInfoEvent;
         }
 
         /// <summary>
