@@ -135,9 +135,9 @@ public sealed class PropertyGrid : UserControl
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.48, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.52, GridUnitType.Star) });
         var label = new TextBlock { Text = row.Label, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 6, 0), ToolTip = row.Hint, TextTrimming = TextTrimming.CharacterEllipsis };
-        var lb = new Border { BorderBrush = new SolidColorBrush(Color.FromRgb(0xE3, 0xE8, 0xEE)), BorderThickness = new Thickness(0, 0, 1, 1) };
-        lb.Child = label;
-        grid.Children.Add(lb);
+        var labelBorder = new Border { BorderBrush = new SolidColorBrush(Color.FromRgb(0xE3, 0xE8, 0xEE)), BorderThickness = new Thickness(0, 0, 1, 1) };
+        labelBorder.Child = label;
+        grid.Children.Add(labelBorder);
 
         // Bool gets a checkbox and Choice a combo over row.Options; Int, Text and any other kind
         // fall back to a text box that Commit checks.
@@ -176,10 +176,10 @@ public sealed class PropertyGrid : UserControl
                 break;
         }
 
-        var rb2 = new Border { BorderBrush = new SolidColorBrush(Color.FromRgb(0xE3, 0xE8, 0xEE)), BorderThickness = new Thickness(0, 0, 0, 1) };
-        rb2.Child = editor;
-        Grid.SetColumn(rb2, 1);
-        grid.Children.Add(rb2);
+        var editorBorder = new Border { BorderBrush = new SolidColorBrush(Color.FromRgb(0xE3, 0xE8, 0xEE)), BorderThickness = new Thickness(0, 0, 0, 1) };
+        editorBorder.Child = editor;
+        Grid.SetColumn(editorBorder, 1);
+        grid.Children.Add(editorBorder);
         return (grid, label, editor);
     }
 

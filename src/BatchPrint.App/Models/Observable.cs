@@ -170,8 +170,8 @@ public sealed class DocumentRow : Observable
 
 	public string PaperSourceText => Effective.PaperSource switch
 	{
-		"" => L.T("打印机默认"),
-		"@auto" => L.T("按页面尺寸"),
+		PaperSources.PrinterDefault => L.T("打印机默认"),
+		PaperSources.Auto => L.T("按页面尺寸"),
 		var x => x
 	};
 

@@ -164,7 +164,7 @@ public partial class SettingsWindow : DialogWindow
 
 	public static List<Opt> SourceOpts(string? printer)
 	{
-		List<Opt> list = new() { new(L.T("打印机默认"), ""), new(L.T("按页面尺寸自动选择"), "@auto") };
+		List<Opt> list = new() { new(L.T("打印机默认"), PaperSources.PrinterDefault), new(L.T("按页面尺寸自动选择"), PaperSources.Auto) };
 		if (printer != null)
 			list.AddRange(PrinterCatalog.PaperSources(printer).Select(s => new Opt(s, s)));
 		return list;
@@ -443,17 +443,17 @@ public partial class SettingsWindow : DialogWindow
 		// At most three copies are drawn, centred on the 320-wide canvas. Three need 3×(92+44)−44
 		// = 364, so the first starts at x = −22 and the canvas clips the edges; a single copy is
 		// 92 wide and starts at 114.
-		int pps = Math.Min(_s.Copies, 3);
+		int copies = Math.Min(_s.Copies, 3);
 		var grid = SheetPlanner.Grid(_s.PagesPerSheet);
-		int perRow = grid.Item1;
-		int perCol = grid.Item2;
-		// The third item of SheetPlanner's result decides whether its first or its second count
-		// becomes the column count.
-		bool portrait = grid.Item3;
+		int perRow = grid.Cols;
+		int perCol = grid.Rows;
+		// The grid's Landscape flag decides whether its first or its second count becomes the
+		// column count: the illustration draws a portrait sheet.
+		bool landscape = grid.Landscape;
 
-		double totalW = pps * (W + 44) - 44;
+		double totalW = copies * (W + 44) - 44;
 		double left0 = (320 - totalW) / 2;
-		for (int p = 0; p < pps; p++)
+		for (int p = 0; p < copies; p++)
 		{
 			double x = left0 + p * (W + 44);
 			// 画出后面几页
@@ -468,8 +468,8 @@ public partial class SettingsWindow : DialogWindow
 				Canvas.SetLeft(shadow, xx); Canvas.SetTop(shadow, yy);
 				Illustration.Children.Add(shadow);
 
-				int cols = portrait ? perCol : perRow;
-				int rows = portrait ? perRow : perCol;
+				int cols = landscape ? perCol : perRow;
+				int rows = landscape ? perRow : perCol;
 				// One page per sheet always draws a single cell, whatever the grid returns.
 				if (_s.PagesPerSheet <= 1) { cols = 1; rows = 1; }
 				// Cells share the sheet less a 6-unit margin on each side. Example for a 2×2 grid:
