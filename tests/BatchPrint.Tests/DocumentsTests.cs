@@ -1,4 +1,4 @@
-// Issue 3: documents in (formats, folders, archives), lists, settings files and languages.
+// Documents in (formats, folders, archives), lists, settings files and languages.
 using System.Text.Json;
 using Xunit;
 using static BatchPrint.Tests.TestKit;

@@ -1,4 +1,4 @@
-// Issue 5: licence commands behind the refusing licence server, and the trial mark on prints.
+// Licence commands behind the refusing licence server, and the trial mark on prints.
 using Xunit;
 using static BatchPrint.Tests.TestKit;
 

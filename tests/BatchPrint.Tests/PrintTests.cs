@@ -1,4 +1,4 @@
-// Issue 4: print runs through the PDF queue of the printer stand-in, estimates that match them,
+// Print runs through the PDF queue of the printer stand-in, estimates that match them,
 // the report CSV and cancellation; plus the page-range and sheet-planning rules they rest on.
 using System.Diagnostics;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Issue 6: the registry and shlwapi stand-ins as the printer checks and folder order use them.
+// The registry and shlwapi stand-ins as the printer checks and folder order use them.
 using BatchPrint.Core.Lists;
 using BatchPrint.Core.Printing;
 using Xunit;
