@@ -75,7 +75,6 @@ namespace BatchPrint.Serivces
                 throw new InvalidOperationException("打印设置未初始化。");
             }
             _print_settings = printSettings;
-            int total_pages = 0;
             _print_files.Clear();
             _invoice_pages.Clear();
             foreach (var file in print_files)
@@ -111,7 +110,6 @@ namespace BatchPrint.Serivces
                         }
                         for (int j = start_index; j <= end_index; j++)
                         {
-                            total_pages++;
                             _invoice_pages.Add(new InvoicePageInfo
                             {
                                 CheckInvoiceResult = file.CheckInvoiceResult,
@@ -121,7 +119,7 @@ namespace BatchPrint.Serivces
                     }
                 }
             }
-            _total_pages = total_pages;
+            _total_pages = _invoice_pages.Count;
             _print_pages.Clear();
             if (_print_settings.LayoutMethod == PageLayoutMethod.Average2)
             {
